@@ -6,6 +6,9 @@ using Il2CppSLZ.Marrow;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
+// MelonLoader finds the mod by this attribute and creates Core.
+[assembly: MelonInfo(typeof(Camerium.Core), "Camerium", "1.0.0", "Camerium")]
+
 namespace Camerium
 {
     public class Core : MelonMod

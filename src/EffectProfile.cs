@@ -479,4 +479,9 @@ namespace Camerium
         public Color LiftColor = new Color(0.5f, 0.5f, 0.5f);
         public Color NoiseTint = Color.white;
     }
+
+    /// <summary>Clean first, then the looks in the order EffectProfile.Get lists them.</summary>
+    public enum CamEffect { Clean, Camcorder, Android2007, Android2009, Bodycam, CCTV, NightVision, VHS, Cinematic, ActionCam, Noir }
+
+    public enum HudStyle { None, Camcorder, Android, Bodycam, CCTV, NightVision, VHS, Cinematic, ActionCam }
 }

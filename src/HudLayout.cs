@@ -235,3 +235,16 @@ public static class HudLayout
         c.Text(0.5f, y + 0.03f, "x" + S.Zoom.ToString("0.0"), 0.04f, col, TextAnchor.UpperCenter);
     }
 }
+
+/// <summary>
+/// What HudLayout draws on: fractions of the image from the top-left, y down. Overlay draws in
+/// the capture, Hud.ImguiCanvas on the desktop.
+/// </summary>
+public interface IHudCanvas
+{
+    float Aspect { get; }
+    bool Osd { set; }
+    void Box(float x, float y, float w, float h, Color c);
+    void Dot(float x, float y, float size, Color c);
+    void Text(float x, float y, string s, float size, Color c, TextAnchor anchor = TextAnchor.UpperLeft);
+}

@@ -165,3 +165,23 @@ namespace Camerium
         public Settings Clone() => JsonSerializer.Deserialize<Settings>(JsonSerializer.Serialize(this, Opts), Opts);
     }
 }
+
+namespace Camerium
+{
+    public enum CamMode { Handheld, Selfie, Bodycam, Headcam, Tripod, SecurityCam, ThirdPerson, Orbit, Drone }
+
+    public enum CamHand { Left, Right }
+
+    /// <summary>The first member keeps the look's own aspect (CameraRig.Aspect's default branch).</summary>
+    public enum AspectChoice { EffectDefault, Wide_16x9, Classic_4x3, Ultrawide_21x9, Square_1x1, Vertical_9x16 }
+
+    public enum HeadMount { Eyes, Forehead, Chin, Side, Top }
+
+    public enum DesktopOutput { Off, PictureInPicture, Fullscreen }
+
+    public enum Corner { TopLeft, TopRight, BottomLeft, BottomRight }
+
+    public enum Quality { Low_480p, Medium_720p, High_1080p, Ultra_1440p }
+
+    public enum RecordQuality { Low, Medium, High }
+}

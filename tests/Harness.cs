@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using BoneLib.BoneMenu;
+using BoneLib.Notifications;
+using Il2CppSLZ.Marrow;
+using MelonLoader;
+using MelonLoader.Utils;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+// The mod keeps its state in statics, as MelonLoader runs one copy of it: tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Camerium.Tests
+{
+    /// <summary>
+    /// The host's part for the tests: the mod loaded once through the stand-in loader on a
+    /// stand-in player rig, frames run at 60 per second, and a reset between tests.
+    /// </summary>
+    public static class Harness
+    {
+        public static MelonMod Mod;
+        public static PlayerRig Rig;
+        public static string UserData;
+
+        /// <summary>Loads and starts the mod through MelonLoader's stand-in, as the game does.</summary>
+        public static MelonMod Load()
+        {
+            var mod = MelonHost.Load(typeof(Core).Assembly);
+            mod.OnInitializeMelon();
+            return mod;
+        }
+
+        /// <summary>A loaded mod with the camera off, default settings, a fresh rig and no notifications.</summary>
+        public static void Reset()
+        {
+            if (Mod == null)
+            {
+                UserData = Path.Combine(Path.GetTempPath(), "camerium-tests-" + Environment.ProcessId);
+                Directory.CreateDirectory(UserData);
+                MelonEnvironment.UserDataDirectory = UserData;
+                Mod = Load();
+            }
+            if (Core.S.Enabled) Actions.ToggleCamera();
+            Frames(1);
+            if (Rig != null) UnityEngine.Object.Destroy(Rig.Root);
+            Rig = PlayerRig.Build();
+            Core.S = new Settings();
+            BoneLib.Hooking.RaiseLevelLoaded(new BoneLib.LevelInfo { title = "Test" });
+            Keyboard.current = new Keyboard();
+            Notifier.Sent.Clear();
+        }
+
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++) MelonHost.RunFrame(Mod, 1f / 60f);
+        }
+
+        /// <summary>Presses a key for one frame.</summary>
+        public static void Key(string name)
+        {
+            var k = Keyboard.current.Keys[name];
+            k.Set(true); Frames(1); k.Set(false); Frames(1);
+        }
+
+        public static Element Menu(string path) => Page.Root.Find(path);
+        public static void Press(string path) => ((FunctionElement)Menu(path)).Press();
+        public static void Set(string path, string value) => Menu(path).SetFromText(value);
+
+        public static string LastNotification => Notifier.Sent.Count == 0 ? null : Notifier.Sent.Last().Title + ": " + Notifier.Sent.Last().Message;
+
+        public static void CameraOn()
+        {
+            Key("F6");
+            Frames(2);
+        }
+    }
+}
