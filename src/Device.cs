@@ -333,7 +333,7 @@ namespace Camerium
         /// <summary>
         /// Clearing _placed makes the next Update summon the device in front of the player.
         /// </summary>
-        public static void OnLevelLoaded() { _placed = false; Held = false; _holdHand = null; _tipR = _tipL = null; _ignoredRig = null; _ignoreRefresh = 0f; }
+        public static void OnLevelLoaded() { _placed = false; Held = false; _holdHand = null; _tipR = _tipL = null; _tipRefresh = 0f; _ignoredRig = null; _ignoreRefresh = 0f; }
 
         /// <summary>Shows the given camera feed on the device screen.</summary>
         public static void SetFeed(Texture rt)
