@@ -152,16 +152,26 @@ namespace BoneLib.BoneMenu
         public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback) => Add(new EnumElement(name, color, startingValue, callback));
         public StringElement CreateString(string name, Color color, string startingValue, Action<string> callback) => Add(new StringElement(name, color, startingValue, callback));
 
-        /// <summary>The element at a path of names below this page, e.g. "Camerium/Lens/Zoom"; the last one made wins.</summary>
+        /// <summary>
+        /// The element at a path of names below this page, e.g. "Camerium/Lens/Zoom"; a name may
+        /// hold a slash itself ("Start / Stop REC"), so the longest name that fits is tried first.
+        /// Among elements of one name the last one made wins.
+        /// </summary>
         public Element Find(string path)
         {
-            Element found = this;
-            foreach (var part in path.Split('/'))
+            for (int cut = path.Length; cut > 0; cut = path.LastIndexOf('/', cut - 1))
             {
-                var page = found as Page ?? throw new KeyNotFoundException(path);
-                found = page.Elements.FindLast(e => e.ElementName == part) ?? throw new KeyNotFoundException(path);
+                var el = Elements.FindLast(e => e.ElementName == path.Substring(0, cut));
+                if (el != null && cut == path.Length) return el;
+                if (el is Page page && page.TryFind(path.Substring(cut + 1), out var found)) return found;
             }
-            return found;
+            throw new KeyNotFoundException(path);
+        }
+
+        bool TryFind(string path, out Element found)
+        {
+            try { found = Find(path); return true; }
+            catch (KeyNotFoundException) { found = null; return false; }
         }
     }
 
