@@ -24,6 +24,7 @@ namespace Camerium.Tests
         public static MelonMod Mod;
         public static PlayerRig Rig;
         public static string UserData;
+        public static Host.Session Session;
 
         /// <summary>Loads and starts the mod through MelonLoader's stand-in, as the game does.</summary>
         public static MelonMod Load()
@@ -41,29 +42,28 @@ namespace Camerium.Tests
                 UserData = Path.Combine(Path.GetTempPath(), "camerium-tests-" + Environment.ProcessId);
                 Directory.CreateDirectory(UserData);
                 MelonEnvironment.UserDataDirectory = UserData;
-                Mod = Load();
+                Session = new Host.Session(TextWriter.Null, false);
+                Mod = Session.Mod;
+                Rig = Session.Rig;
             }
             if (Core.S.Enabled) Actions.ToggleCamera();
             Frames(1);
             if (Rig != null) UnityEngine.Object.Destroy(Rig.Root);
             Rig = PlayerRig.Build();
+            Session.Rig = Rig;
             Core.S = new Settings();
             BoneLib.Hooking.RaiseLevelLoaded(new BoneLib.LevelInfo { title = "Test" });
             Keyboard.current = new Keyboard();
             Notifier.Sent.Clear();
         }
 
-        public static void Frames(int n)
-        {
-            for (int i = 0; i < n; i++) MelonHost.RunFrame(Mod, 1f / 60f);
-        }
+        public static void Frames(int n) => Session.Frames(n);
 
         /// <summary>Presses a key for one frame.</summary>
-        public static void Key(string name)
-        {
-            var k = Keyboard.current.Keys[name];
-            k.Set(true); Frames(1); k.Set(false); Frames(1);
-        }
+        public static void Key(string name) => Run("key " + name);
+
+        /// <summary>Runs one command of the start (examples/host), e.g. "grab right".</summary>
+        public static void Run(string command) => Session.Run(command);
 
         public static Element Menu(string path) => Page.Root.Find(path);
         public static void Press(string path) => ((FunctionElement)Menu(path)).Press();
