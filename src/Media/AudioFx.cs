@@ -205,9 +205,12 @@ namespace Camerium.Media
                 {
                     l = 0f;
                     r = 0f;
-                    // The envelope is reset too; otherwise a NaN in it would poison every later
-                    // sample.
+                    // The envelope, filter, hold and delay states are reset too; otherwise a NaN
+                    // in any of them would poison every later sample.
                     _env = 0f;
+                    _hpL = _hpR = _hpPrevL = _hpPrevR = _lp1L = _lp1R = _lp2L = _lp2R = _holdL = _holdR = 0f;
+                    Array.Clear(_dl, 0, dlen);
+                    Array.Clear(_dr, 0, dlen);
                 }
 
                 buf[i * 2] = l;
