@@ -111,18 +111,17 @@ namespace UnityEngine
                 for (int x = x0; x < x1; x++)
                 {
                     float u = texCoords.x + (x + 0.5f - position.x) / position.width * texCoords.width;
-                    Color c = image.Sample(u, v);
-                    c = new Color(c.r * tint.r, c.g * tint.g, c.b * tint.b, alphaBlend ? c.a * tint.a : 1f);
-                    Blend(x, y, c);
+                    var c = image.Sample(u, v);
+                    float a = alphaBlend ? c.a / 255f * tint.a : 1f;
+                    ref var under = ref _screen[y * _w + x];
+                    under.r = Mix(c.r * tint.r, under.r, a);
+                    under.g = Mix(c.g * tint.g, under.g, a);
+                    under.b = Mix(c.b * tint.b, under.b, a);
                 }
             }
         }
 
-        static void Blend(int x, int y, Color c)
-        {
-            Color under = _screen[y * _w + x];
-            _screen[y * _w + x] = new Color(c.r * c.a + under.r * (1f - c.a), c.g * c.a + under.g * (1f - c.a), c.b * c.a + under.b * (1f - c.a), 1f);
-        }
+        static byte Mix(float over, byte under, float a) => (byte)Math.Clamp(over * a + under * (1f - a) + 0.5f, 0f, 255f);
 
         public static void Label(Rect position, string text, GUIStyle style)
         {

@@ -4,6 +4,7 @@
 // through SkiaSharp.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SkiaSharp;
 
@@ -55,19 +56,21 @@ namespace UnityEngine
             return Pixels[y * _width + x];
         }
 
-        /// <summary>Copies src into this texture, scaled to fit.</summary>
+        /// <summary>Copies src into this texture, scaled to fit (nearest texel).</summary>
         internal void CopyScaled(Texture src)
         {
+            if (src.Pixels.Length == 0) return;
+            var xs = new int[_width];
+            for (int x = 0; x < _width; x++) xs[x] = Math.Min(src._width - 1, (int)((x + 0.5f) * src._width / _width));
             for (int y = 0; y < _height; y++)
-                for (int x = 0; x < _width; x++)
-                    Pixels[y * _width + x] = src.SampleClamped((x + 0.5f) / _width, (y + 0.5f) / _height);
+            {
+                int row = Math.Min(src._height - 1, (int)((y + 0.5f) * src._height / _height)) * src._width;
+                for (int x = 0; x < _width; x++) Pixels[y * _width + x] = src.Pixels[row + xs[x]];
+            }
         }
 
-        Color32 SampleClamped(float u, float v)
-        {
-            int x = Math.Clamp((int)(u * _width), 0, _width - 1), y = Math.Clamp((int)(v * _height), 0, _height - 1);
-            return Pixels.Length == 0 ? default : Pixels[y * _width + x];
-        }
+        /// <summary>The pixels as RGBA bytes, bottom row first (Color32 is laid out r, g, b, a).</summary>
+        internal byte[] Rgba() => MemoryMarshal.AsBytes(Pixels.AsSpan()).ToArray();
     }
 
     public class Texture2D : Texture
@@ -115,13 +118,12 @@ namespace UnityEngine
         /// <summary>The pixels as the texture's format stores them: 3 bytes a pixel for RGB24, else 4.</summary>
         public Il2CppStructArray<byte> GetRawTextureData()
         {
-            int bpp = format == TextureFormat.RGB24 ? 3 : 4;
-            var raw = new byte[Pixels.Length * bpp];
+            if (format != TextureFormat.RGB24) return new Il2CppStructArray<byte>(Rgba());
+            var raw = new byte[Pixels.Length * 3];
             for (int i = 0; i < Pixels.Length; i++)
             {
                 var c = Pixels[i];
-                raw[i * bpp] = c.r; raw[i * bpp + 1] = c.g; raw[i * bpp + 2] = c.b;
-                if (bpp == 4) raw[i * bpp + 3] = c.a;
+                raw[i * 3] = c.r; raw[i * 3 + 1] = c.g; raw[i * 3 + 2] = c.b;
             }
             return new Il2CppStructArray<byte>(raw);
         }
@@ -427,16 +429,8 @@ namespace UnityEngine.Rendering
     public static class AsyncGPUReadback
     {
         /// <summary>Hands back the pixels at once, as RGBA bytes from the bottom row up.</summary>
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat)
-        {
-            var raw = new byte[src.Pixels.Length * 4];
-            for (int i = 0; i < src.Pixels.Length; i++)
-            {
-                var c = src.Pixels[i];
-                raw[i * 4] = c.r; raw[i * 4 + 1] = c.g; raw[i * 4 + 2] = c.b; raw[i * 4 + 3] = c.a;
-            }
-            return new AsyncGPUReadbackRequest { Data = new Il2CppStructArray<byte>(raw) };
-        }
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat) =>
+            new AsyncGPUReadbackRequest { Data = new Il2CppStructArray<byte>(src.Rgba()) };
     }
 
     public class VolumeParameter<T>
