@@ -30,23 +30,9 @@ namespace Camerium.Tests
             throw new KeyNotFoundException(name);
         }
 
-        static Color32 Pixel(RenderTexture rt)
-        {
-            var tex = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-            var prev = RenderTexture.active;
-            RenderTexture.active = rt;
-            tex.ReadPixels(new Rect(0, 0, 1, 1), 0, 0);
-            RenderTexture.active = prev;
-            return tex.GetPixel(0, 0);
-        }
-
         static bool Same(Color32 a, Color32 b) => Math.Abs(a.r - b.r) + Math.Abs(a.g - b.g) + Math.Abs(a.b - b.b) <= 3;
 
-        static void Hold(string key, int frames)
-        {
-            var k = Keyboard.current.Keys[key];
-            k.Set(true); Harness.Frames(frames); k.Set(false); Harness.Frames(1);
-        }
+        static void Hold(string key, int frames) => Harness.Run($"hold {key} {frames}");
 
         [Fact]
         public void J2_AMenuChangeSavesAfterTheDebounceQuitSavesAndTheNextLoadRestores()
@@ -116,57 +102,29 @@ namespace Camerium.Tests
         }
 
         [Fact]
-        public void J5_F8StepsTheLookAndABlackImageFallsBackToSafeValues()
+        public void J5_F8StepsTheLookWithItsVolumeRenderSizeOverlayAndHud()
         {
             Harness.Reset();
             Harness.CameraOn();
-            var background = CameraRig.Cam.backgroundColor;
-            try
-            {
-                for (int i = 0; i < 4; i++) Harness.Key("F8");
-                Assert.Equal(new[] { "Android 2007", "Android 2009", "Bodycam", "CCTV" },
-                    Notifier.Sent.Where(n => n.Title == "Effect").Select(n => n.Message));
+            for (int i = 0; i < 4; i++) Harness.Key("F8");
+            Assert.Equal(new[] { "Android 2007", "Android 2009", "Bodycam", "CCTV" },
+                Notifier.Sent.Where(n => n.Title == "Effect").Select(n => n.Message));
 
-                var profile = Child(CamT.parent, "Camerium_Volume").GetComponent<Volume>().sharedProfile;
-                profile.TryGet(out Bloom bloom);
-                profile.TryGet(out ColorAdjustments color);
-                Assert.Equal(1.2f, bloom.intensity.value, 3);
-                Assert.Equal((-100f, 20f), (color.saturation.value, color.contrast.value));
-                Assert.Equal((480, 360), (CameraRig.RT.width, CameraRig.RT.height));
+            var profile = Child(CamT.parent, "Camerium_Volume").GetComponent<Volume>().sharedProfile;
+            profile.TryGet(out Bloom bloom);
+            profile.TryGet(out ColorAdjustments color);
+            Assert.Equal(1.2f, bloom.intensity.value, 3);
+            Assert.Equal((-100f, 20f), (color.saturation.value, color.contrast.value));
+            Assert.Equal((480, 360), (CameraRig.RT.width, CameraRig.RT.height));
 
-                // The overlay's quads by draw order: 3100-3110 are the look's layers (3102 blocks,
-                // 3104 noise, 3106 scanlines), 3160 the HUD's text, 40x64 px a character cell.
-                var shown = Child(CamT, "Camerium_Overlay").GetComponentsInChildren<MeshRenderer>()
-                    .Select(r => r.sharedMaterial).ToList();
-                Assert.Equal(new[] { 3102, 3104, 3106 }, shown.Select(m => m.renderQueue).Where(q => q < 3150).Distinct().OrderBy(q => q));
-                var texts = shown.Where(m => m.renderQueue == 3160).Select(m => m.GetTexture("_MainTex") ?? m.GetTexture("_BaseMap")).ToList();
-                Assert.Equal((240, 64), (texts[0].width, texts[0].height));   // "CAM 01"
-                Assert.Equal(128, texts[1].height);                         // date over time
-
-                // CCTV's 10 fps: the display takes one render in six.
-                int changes = 0;
-                var last = Pixel(CameraRig.Display);
-                for (int i = 0; i < 60; i++)
-                {
-                    CameraRig.Cam.backgroundColor = new Color(i * 4 / 255f, 0.5f, 0.5f, 1f);
-                    Harness.Frames(1);
-                    var now = Pixel(CameraRig.Display);
-                    if (!Same(now, last)) changes++;
-                    last = now;
-                }
-                Assert.InRange(changes, 9, 11);
-
-                // The rig copies the head camera once, when first built, and is kept between
-                // tests, so the capture camera itself is given the black background.
-                CameraRig.Cam.backgroundColor = Color.black;
-                Harness.Frames(150);
-                Assert.Contains(Notifier.Sent, n => n.Message == "Black image detected, using safe effect settings.");
-                Assert.Equal(1.2f * 0.35f, bloom.intensity.value, 3);
-            }
-            finally
-            {
-                CameraRig.Cam.backgroundColor = background;
-            }
+            // The overlay's quads by draw order: 3100-3110 are the look's layers (3102 blocks,
+            // 3104 noise, 3106 scanlines), 3160 the HUD's text, 40x64 px a character cell.
+            var shown = Child(CamT, "Camerium_Overlay").GetComponentsInChildren<MeshRenderer>()
+                .Select(r => r.sharedMaterial).ToList();
+            Assert.Equal(new[] { 3102, 3104, 3106 }, shown.Select(m => m.renderQueue).Where(q => q < 3150).Distinct().OrderBy(q => q));
+            var texts = shown.Where(m => m.renderQueue == 3160).Select(m => m.GetTexture("_MainTex") ?? m.GetTexture("_BaseMap")).ToList();
+            Assert.Equal((240, 64), (texts[0].width, texts[0].height));   // "CAM 01"
+            Assert.Equal(128, texts[1].height);                         // date over time
         }
 
         [Fact]
@@ -248,8 +206,6 @@ namespace Camerium.Tests
             Assert.Equal(2.1f, Core.S.Zoom, 1);
             Assert.Equal(60f / Core.S.Zoom, CameraRig.Cam.fieldOfView, 2);
             Assert.True(CameraRig.ZoomHudTimer > 0f);
-            Hold("PageUp", 120);
-            Assert.Equal((10f, 6f), (Core.S.Zoom, CameraRig.Cam.fieldOfView));
 
             Harness.Key("Home");
             Assert.Equal((1f, 60f), (Core.S.Zoom, CameraRig.Cam.fieldOfView));

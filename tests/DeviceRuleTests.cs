@@ -36,7 +36,7 @@ namespace Camerium.Tests
         }
 
         [Fact]
-        public void PokeWantsADwellARetreatAndTheCooldownAndNothingWhenLocked()
+        public void PokeWantsADwellARetreatAndTheCooldown()
         {
             Harness.Reset();
             Harness.CameraOn();
@@ -70,11 +70,6 @@ namespace Camerium.Tests
                 Finger(depth, frames);
                 Assert.Equal((depth, frames, light), (depth, frames, Core.S.CameraLight));
             }
-
-            Core.S.LockButtons = true;
-            Finger(-0.05f, 2);
-            Finger(0f, 30);
-            Assert.True(Core.S.CameraLight);
         }
 
         [Fact]

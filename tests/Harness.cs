@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
@@ -70,6 +71,31 @@ namespace Camerium.Tests
         public static void Set(string path, string value) => Menu(path).SetFromText(value);
 
         public static string LastNotification => Notifier.Sent.Count == 0 ? null : Notifier.Sent.Last().Title + ": " + Notifier.Sent.Last().Message;
+
+        /// <summary>
+        /// What HudLayout draws, read off a canvas of the test's own: the overlay keeps its text
+        /// in textures drawn with the placeholder glyphs, so the words can't be read there.
+        /// </summary>
+        public sealed class TextCanvas : IHudCanvas
+        {
+            public readonly List<string> Texts = new List<string>();
+            public int Boxes;
+            public float Aspect => 4f / 3f;
+            public bool Osd { set { } }
+            public void Box(float x, float y, float w, float h, Color c) => Boxes++;
+            public void Dot(float x, float y, float size, Color c) { }
+            public void Text(float x, float y, string s, float size, Color c, TextAnchor anchor = TextAnchor.UpperLeft)
+            {
+                if (!string.IsNullOrEmpty(s)) Texts.Add(s);
+            }
+        }
+
+        public static TextCanvas Hud(EffectProfile fx)
+        {
+            var c = new TextCanvas();
+            HudLayout.Draw(c, fx);
+            return c;
+        }
 
         public static void CameraOn()
         {

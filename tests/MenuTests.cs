@@ -15,27 +15,7 @@ namespace Camerium.Tests
 {
     public class MenuTests
     {
-        // The overlay's glyphs are a blank placeholder, so the HUD's words are read from
-        // HudLayout drawing on this canvas, in the same frame state as the overlay's own draw.
-        sealed class TextCanvas : IHudCanvas
-        {
-            public readonly List<string> Texts = new List<string>();
-            public float Aspect => 4f / 3f;
-            public bool Osd { set { } }
-            public void Box(float x, float y, float w, float h, Color c) { }
-            public void Dot(float x, float y, float size, Color c) { }
-            public void Text(float x, float y, string s, float size, Color c, TextAnchor anchor = TextAnchor.UpperLeft)
-            {
-                if (!string.IsNullOrEmpty(s)) Texts.Add(s);
-            }
-        }
-
-        static List<string> HudTexts()
-        {
-            var c = new TextCanvas();
-            HudLayout.Draw(c, CameraRig.Fx);
-            return c.Texts;
-        }
+        static List<string> HudTexts() => Harness.Hud(CameraRig.Fx).Texts;
 
         static Transform Child(Transform t, string name) =>
             Enumerable.Range(0, t.childCount).Select(t.GetChild).Single(c => c.name == name);
