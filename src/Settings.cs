@@ -164,10 +164,7 @@ namespace Camerium
         /// </summary>
         public Settings Clone() => JsonSerializer.Deserialize<Settings>(JsonSerializer.Serialize(this, Opts), Opts);
     }
-}
 
-namespace Camerium
-{
     public enum CamMode { Handheld, Selfie, Bodycam, Headcam, Tripod, SecurityCam, ThirdPerson, Orbit, Drone }
 
     public enum CamHand { Left, Right }
