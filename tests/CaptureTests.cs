@@ -151,8 +151,9 @@ namespace Camerium.Tests
         {
             Harness.Reset();
             Harness.CameraOn();
-            Directory.CreateDirectory(Recorder.VideoFolder);
-            var before = Directory.GetFiles(Recorder.VideoFolder);
+            // Names go by the second, so an earlier test's file may be overwritten: the new file
+            // is the one written since the start.
+            var started = DateTime.UtcNow;
             // The session stamps frames with wall time, so each frame takes its 1/60 s.
             void RealFrames(int n) { for (int i = 0; i < n; i++) { Harness.Frames(1); Thread.Sleep(16); } }
 
@@ -164,7 +165,7 @@ namespace Camerium.Tests
 
             Assert.Contains(Notifier.Sent, n => n.Title == "Video saved");
             Assert.Contains(Notifier.Sent, n => n.Title == "Recording (no sound)" && n.Message.StartsWith("Couldn't capture audio"));
-            var mp4 = Assert.Single(Directory.GetFiles(Recorder.VideoFolder, "*.mp4").Except(before));
+            var mp4 = Assert.Single(Directory.GetFiles(Recorder.VideoFolder, "*.mp4"), f => File.GetLastWriteTimeUtc(f) >= started);
             var probe = Process.Start(new ProcessStartInfo("ffprobe",
                 $"-v error -select_streams v:0 -show_entries stream=codec_name,width,height -of csv=p=0 \"{mp4}\"")
                 { RedirectStandardOutput = true });

@@ -27,7 +27,6 @@ namespace BoneLib
     public struct LevelInfo
     {
         public string title;
-        public string barcode;
     }
 
     public static class Hooking
@@ -47,8 +46,6 @@ namespace BoneLib.Notifications
     {
         public string Title { get; set; }
         public string Message { get; set; }
-        public bool ShowTitleOnPopup { get; set; } = true;
-        public float PopupLength { get; set; } = 2f;
     }
 
     public static class Notifier

@@ -14,7 +14,6 @@ namespace Il2CppSystem
     {
         public readonly System.Type Managed;
         public Type(System.Type managed) { Managed = managed; }
-        public string Name => Managed.Name;
     }
 }
 
@@ -41,7 +40,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public IntPtr Pointer { get; } = new IntPtr(Interlocked.Add(ref _next, 16));
 
         public T Cast<T>() where T : Il2CppObjectBase => (T)this;
-        public T TryCast<T>() where T : Il2CppObjectBase => this as T;
     }
 }
 
@@ -51,7 +49,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         public abstract int Length { get; }
         public abstract T this[int index] { get; set; }
-        public int Count => Length;
 
         public IEnumerator<T> GetEnumerator()
         {

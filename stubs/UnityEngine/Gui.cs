@@ -20,8 +20,7 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        public int fontSize { get; private set; }
-        public static Font CreateDynamicFontFromOSFont(Il2CppStringArray fontnames, int size) => new Font { name = fontnames.Length > 0 ? fontnames[0] : "", fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(Il2CppStringArray fontnames, int size) => new Font { name = fontnames.Length > 0 ? fontnames[0] : "" };
     }
 
     public class GUIStyleState

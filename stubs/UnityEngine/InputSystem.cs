@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
         bool _down, _wasDown;
         public bool isPressed => _down;
         public bool wasPressedThisFrame => _down && !_wasDown;
-        public bool wasReleasedThisFrame => !_down && _wasDown;
 
         /// <summary>Stand-in entry: the host holds or lets go of the key for the coming frame.</summary>
         public void Set(bool down) { _down = down; }

@@ -20,7 +20,6 @@ namespace UnityEngine
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => (int)Pointer;
 
         /// <summary>Marks the object destroyed at once, so a later `obj == null` is true.</summary>
         public static void Destroy(Object obj)
@@ -55,7 +54,6 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static ScriptableObject CreateInstance(Il2CppSystem.Type type) => (ScriptableObject)Activator.CreateInstance(type.Managed);
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
     public class GameObject : Object
@@ -222,9 +220,6 @@ namespace UnityEngine
             return Div(Quaternion.Inverse(_localRotation) * (inParent - _localPosition), _localScale);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
@@ -257,17 +252,14 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         /// <summary>Stand-in entry: the loader advances the clocks by one frame of dt seconds.</summary>
         public static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             unscaledTime += dt;
-            time += deltaTime;
-            frameCount++;
+            time += dt;
         }
     }
 
@@ -297,6 +289,5 @@ namespace UnityEngine
         static readonly List<Events.UnityAction> Callbacks = new List<Events.UnityAction>();
         public static void RegisterCallback(Events.UnityAction callback) => Callbacks.Add(callback);
         public static void Invoke() { foreach (var c in Callbacks.ToArray()) c(); }
-        public static void Clear() => Callbacks.Clear();
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public float distance { get; internal set; }
-        public Vector3 point { get; internal set; }
         public Transform transform => collider?.transform;
     }
 
@@ -141,7 +140,7 @@ namespace UnityEngine
                 if (!c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && qti == QueryTriggerInteraction.Ignore) continue;
                 float d = c.Cast(origin, dir, radius);
-                if (d <= maxDistance) hits.Add(new RaycastHit { collider = c, distance = d, point = origin + dir * d });
+                if (d <= maxDistance) hits.Add(new RaycastHit { collider = c, distance = d });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;

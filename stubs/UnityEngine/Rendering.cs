@@ -96,7 +96,6 @@ namespace UnityEngine
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         /// <summary>Copies the rect of RenderTexture.active (pixels, from the bottom left) to (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
@@ -145,11 +144,8 @@ namespace UnityEngine
 
         public RenderTextureFormat format { get; }
         public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => Created;
-        internal bool Created;
-
-        public bool Create() { Created = true; return true; }
-        public void Release() { Created = false; }
+        public bool Create() => true;
+        public void Release() { }
 
         internal void Fill(Color32 c) { Array.Fill(Pixels, c); }
     }
@@ -233,8 +229,6 @@ namespace UnityEngine
         public void SetFloat(string nameID, float value) => _values[nameID] = value;
         public void SetColor(string nameID, Color value) => _values[nameID] = value;
         public void SetTexture(string nameID, Texture value) => _values[nameID] = value;
-        public float GetFloat(string nameID) => _values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public Color GetColor(string nameID) => _values.TryGetValue(nameID, out var v) && v is Color c ? c : Color.white;
         public Texture GetTexture(string nameID) => _values.TryGetValue(nameID, out var v) ? v as Texture : null;
     }
 
@@ -311,7 +305,6 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
         }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
     }
@@ -365,7 +358,6 @@ namespace UnityEngine
         public bool allowMSAA { get; set; } = true;
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
         public RenderTexture targetTexture { get; set; }
-        public int renderCount { get; private set; }
 
         internal override void Awake() => All.Add(this);
 
@@ -397,7 +389,6 @@ namespace UnityEngine
         /// <summary>No rasteriser: the render fills the target with the background colour.</summary>
         public void Render()
         {
-            renderCount++;
             targetTexture?.Fill(backgroundColor);
         }
 
