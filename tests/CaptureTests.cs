@@ -18,18 +18,6 @@ namespace Camerium.Tests
     {
         static Transform CamT => CameraRig.Cam.transform;
 
-        static void Near(Vector3 expected, Vector3 actual, float tol, string what = "camera")
-        {
-            Assert.True(Vector3.Distance(expected, actual) < tol, $"{what} at {actual}, expected {expected}");
-        }
-
-        static Transform Child(Transform t, string name)
-        {
-            for (int i = 0; i < t.childCount; i++)
-                if (t.GetChild(i).name == name) return t.GetChild(i);
-            throw new KeyNotFoundException(name);
-        }
-
         static bool Same(Color32 a, Color32 b) => Math.Abs(a.r - b.r) + Math.Abs(a.g - b.g) + Math.Abs(a.b - b.b) <= 3;
 
         static void Hold(string key, int frames) => Harness.Run($"hold {key} {frames}");
@@ -85,7 +73,7 @@ namespace Camerium.Tests
                 if (i > 0) Harness.Key("F7");
                 Harness.Frames(2);
                 Assert.Equal(mode, Core.S.Mode);
-                Near(at(), CamT.position, tol, mode.ToString());
+                Harness.Near(at(), CamT.position, tol, mode.ToString());
                 Assert.True(Vector3.Dot(CamT.forward, (look - CamT.position).normalized) > 0.9f, $"{mode} looks along {CamT.forward}");
             }
             Harness.Key("F7");
@@ -110,7 +98,7 @@ namespace Camerium.Tests
             Assert.Equal(new[] { "Android 2007", "Android 2009", "Bodycam", "CCTV" },
                 Notifier.Sent.Where(n => n.Title == "Effect").Select(n => n.Message));
 
-            var profile = Child(CamT.parent, "Camerium_Volume").GetComponent<Volume>().sharedProfile;
+            var profile = Harness.Child(CamT.parent, "Camerium_Volume").GetComponent<Volume>().sharedProfile;
             profile.TryGet(out Bloom bloom);
             profile.TryGet(out ColorAdjustments color);
             Assert.Equal(1.2f, bloom.intensity.value, 3);
@@ -119,7 +107,7 @@ namespace Camerium.Tests
 
             // The overlay's quads by draw order: 3100-3110 are the look's layers (3102 blocks,
             // 3104 noise, 3106 scanlines), 3160 the HUD's text, 40x64 px a character cell.
-            var shown = Child(CamT, "Camerium_Overlay").GetComponentsInChildren<MeshRenderer>()
+            var shown = Harness.Child(CamT, "Camerium_Overlay").GetComponentsInChildren<MeshRenderer>()
                 .Select(r => r.sharedMaterial).ToList();
             Assert.Equal(new[] { 3102, 3104, 3106 }, shown.Select(m => m.renderQueue).Where(q => q < 3150).Distinct().OrderBy(q => q));
             var texts = shown.Where(m => m.renderQueue == 3160).Select(m => m.GetTexture("_MainTex") ?? m.GetTexture("_BaseMap")).ToList();
@@ -227,7 +215,7 @@ namespace Camerium.Tests
             var hand = Harness.Rig.LeftHand.transform;   // CamHand.Left is the camera hand
             Harness.Set("Camerium/Mode", "Tripod");
             Harness.Frames(2);
-            Near(hand.position, CamT.position, 0.01f);
+            Harness.Near(hand.position, CamT.position, 0.01f);
             Assert.True(CamT.forward.z > 0.99f, "tripod not level along the view");
 
             Harness.Rig.Walk(1f, 0f);
@@ -236,11 +224,11 @@ namespace Camerium.Tests
             var planted = hand.position;
             Harness.Rig.Walk(0f, 3f);
             Harness.Frames(10);
-            Near(planted, CamT.position, 0.01f);
+            Harness.Near(planted, CamT.position, 0.01f);
 
             Harness.Press("Camerium/Place Tripod Here");
             Harness.Frames(1);
-            Near(hand.position, CamT.position, 0.01f);
+            Harness.Near(hand.position, CamT.position, 0.01f);
         }
     }
 }

@@ -97,6 +97,14 @@ namespace Camerium.Tests
             return c;
         }
 
+        /// <summary>The two points are within tol metres of each other.</summary>
+        public static void Near(Vector3 want, Vector3 got, float tol = 1e-3f, string what = "point") =>
+            Assert.True(Vector3.Distance(want, got) < tol, $"{what} at {got}, want {want}");
+
+        /// <summary>The child of t with the name; fails when there is none or several.</summary>
+        public static Transform Child(Transform t, string name) =>
+            Enumerable.Range(0, t.childCount).Select(t.GetChild).Single(c => c.name == name);
+
         public static void CameraOn()
         {
             Key("F6");

@@ -6,7 +6,7 @@ namespace Camerium.Tests
     /// <summary>The device jobs, driven by the start's commands on the stand-in player.</summary>
     public class HostTests
     {
-        static void Near(Vector3 want, Vector3 got) => Assert.True(Vector3.Distance(want, got) < 0.002f, $"want {want}, got {got}");
+        static void Near(Vector3 want, Vector3 got) => Harness.Near(want, got, 0.002f);
 
         [Fact]
         public void J11_F4SummonsTheDeviceInFrontOfThePlayerWhereverHeStands()

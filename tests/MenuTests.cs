@@ -17,21 +17,15 @@ namespace Camerium.Tests
     {
         static List<string> HudTexts() => Harness.Hud(CameraRig.Fx).Texts;
 
-        static Transform Child(Transform t, string name) =>
-            Enumerable.Range(0, t.childCount).Select(t.GetChild).Single(c => c.name == name);
-
         static Transform RigRoot => CameraRig.Cam.transform.parent;
 
         // The overlay's quads in use, by their draw order: 3109 letterbox, 3110 flash, 3160 text.
         static int Shown(int queue)
         {
-            var root = Child(CameraRig.Cam.transform, "Camerium_Overlay");
+            var root = Harness.Child(CameraRig.Cam.transform, "Camerium_Overlay");
             return Enumerable.Range(0, root.childCount).Select(root.GetChild)
                 .Count(q => q.gameObject.activeSelf && q.GetComponent<MeshRenderer>().sharedMaterial.renderQueue == queue);
         }
-
-        static void Near(Vector3 want, Vector3 got) =>
-            Assert.True(Vector3.Distance(want, got) < 1e-3f, $"want {want}, got {got}");
 
         static object Control(string path) => Harness.Menu(path) switch
         {
@@ -102,13 +96,13 @@ namespace Camerium.Tests
             var planted = CameraRig.Cam.transform.position;
             Harness.Set("Camerium/Placement/Offset Up", "0.2");
             Harness.Frames(1);
-            Near(planted + Vector3.up * 0.2f, CameraRig.Cam.transform.position);
+            Harness.Near(planted + Vector3.up * 0.2f, CameraRig.Cam.transform.position);
 
             Harness.Set("Camerium/Placement/Offset Forward", "0.3");
             Harness.Set("Camerium/Placement/Yaw", "45");
             Harness.Press("Camerium/Placement/Reset Offsets");
             Harness.Frames(1);
-            Near(planted, CameraRig.Cam.transform.position);
+            Harness.Near(planted, CameraRig.Cam.transform.position);
             foreach (var name in new[] { "Offset Forward", "Offset Up", "Offset Side", "Pitch", "Yaw" })
                 Assert.Equal(0f, Control("Camerium/Placement/" + name));
         }
@@ -119,7 +113,7 @@ namespace Camerium.Tests
             Harness.Reset();
             Harness.CameraOn();
             Harness.Set("Camerium/Effects/Effect Strength", "0.5");
-            Child(RigRoot, "Camerium_Volume").GetComponent<Volume>().sharedProfile.TryGet<Bloom>(out var bloom);
+            Harness.Child(RigRoot, "Camerium_Volume").GetComponent<Volume>().sharedProfile.TryGet<Bloom>(out var bloom);
             Assert.Equal(CameraRig.Fx.BloomIntensity * 0.5f, bloom.intensity.value, 3);
 
             Harness.Press("Camerium/HUD/Fake Year: 1996");
@@ -240,7 +234,7 @@ namespace Camerium.Tests
         {
             Harness.Reset();
             Harness.CameraOn();
-            var wrist = Child(RigRoot, "Camerium_WristMonitor").gameObject;
+            var wrist = Harness.Child(RigRoot, "Camerium_WristMonitor").gameObject;
             Assert.False(wrist.activeSelf);
 
             Harness.Set("Camerium/Output/Wrist Monitor", "true");
@@ -248,9 +242,9 @@ namespace Camerium.Tests
             Harness.Frames(1);
             Assert.True(wrist.activeInHierarchy);
             // The camera hand is the left one by default, so the monitor sits 9 cm over the right.
-            Near(Harness.Rig.RightHand.transform.position + Vector3.up * 0.09f, wrist.transform.position);
+            Harness.Near(Harness.Rig.RightHand.transform.position + Vector3.up * 0.09f, wrist.transform.position);
             float aspect = (float)CameraRig.RT.width / CameraRig.RT.height;
-            Near(new Vector3(0.2f * aspect, 0.2f, 1f), wrist.transform.localScale);
+            Harness.Near(new Vector3(0.2f * aspect, 0.2f, 1f), wrist.transform.localScale);
 
             Harness.Set("Camerium/Output/Wrist Monitor", "false");
             Harness.Frames(1);
@@ -271,8 +265,8 @@ namespace Camerium.Tests
             Assert.True(head != Harness.Rig.HeadBone);
             Assert.Equal("Camerium_Bone_Head", head.name);
             Assert.Equal(0.01f, Harness.Rig.HeadBone.localScale.x, 4);
-            Near(Vector3.one, head.localScale);
-            Near(Harness.Rig.HeadBone.position, head.position);
+            Harness.Near(Vector3.one, head.localScale);
+            Harness.Near(Harness.Rig.HeadBone.position, head.position);
 
             Harness.Set("Camerium/Output/Show Your Head On Camera", "false");
             Harness.Frames(1);
@@ -302,8 +296,8 @@ namespace Camerium.Tests
             Assert.False(Recorder.Active);
             Harness.Frames(1);
             var eye = Harness.Rig.Head.transform.position;
-            Near(eye + Vector3.forward * 0.45f - Vector3.up * 0.12f, Device.Root.transform.position);
-            Near(Harness.Rig.LeftHand.transform.position, CameraRig.Cam.transform.position);
+            Harness.Near(eye + Vector3.forward * 0.45f - Vector3.up * 0.12f, Device.Root.transform.position);
+            Harness.Near(Harness.Rig.LeftHand.transform.position, CameraRig.Cam.transform.position);
 
             for (int i = 0; i < 800 && Recorder.Busy; i++)
             {
