@@ -33,11 +33,16 @@ namespace UnityEngine.InputSystem
         public KeyControl endKey { get; } = new KeyControl();
 
         /// <summary>The keys by their names on the keyboard (F4..F10, PageUp, PageDown, Home, End).</summary>
-        public IReadOnlyDictionary<string, KeyControl> Keys => new Dictionary<string, KeyControl>(System.StringComparer.OrdinalIgnoreCase)
+        public IReadOnlyDictionary<string, KeyControl> Keys { get; }
+
+        public Keyboard()
         {
-            ["F4"] = f4Key, ["F5"] = f5Key, ["F6"] = f6Key, ["F7"] = f7Key, ["F8"] = f8Key, ["F9"] = f9Key, ["F10"] = f10Key,
-            ["PageUp"] = pageUpKey, ["PageDown"] = pageDownKey, ["Home"] = homeKey, ["End"] = endKey,
-        };
+            Keys = new Dictionary<string, KeyControl>(System.StringComparer.OrdinalIgnoreCase)
+            {
+                ["F4"] = f4Key, ["F5"] = f5Key, ["F6"] = f6Key, ["F7"] = f7Key, ["F8"] = f8Key, ["F9"] = f9Key, ["F10"] = f10Key,
+                ["PageUp"] = pageUpKey, ["PageDown"] = pageDownKey, ["Home"] = homeKey, ["End"] = endKey,
+            };
+        }
 
         /// <summary>Stand-in entry: the loader latches every key after the frame.</summary>
         public void EndFrame() { foreach (var k in Keys.Values) k.EndFrame(); }
