@@ -52,6 +52,12 @@ namespace Camerium.Tests
             Assert.Equal(0f, afterNaN[200]);
             Assert.All(afterNaN, v => Assert.True(float.IsFinite(v)));
             Assert.True(afterNaN.Skip(600).Max(Math.Abs) > 0.05f, "the sound stays silent after one NaN sample");
+
+            // Warble 3 swings the drift delay below zero around 1 s in; the read stays in the line.
+            var warbled = new float[192000];
+            for (int i = 0; i < warbled.Length; i++) warbled[i] = 0.5f * MathF.Sin(i * 0.01f);
+            new AudioFxProcessor(48000).Process(warbled, 96000, new AudioFx { Warble = 3 });
+            Assert.All(warbled, v => Assert.True(Math.Abs(v) <= 0.5f));
         }
 
         [Fact]

@@ -106,8 +106,10 @@ namespace Camerium.Media
                     _dr[_dw] = r;
                     _wPhase += 0.6 / _rate;
                     _fPhase += 7.0 / _rate;
-                    double mod = (0.012 + fx.Warble * (0.004 * Math.Sin(2 * Math.PI * _wPhase)
-                                                       + 0.0007 * Math.Sin(2 * Math.PI * _fPhase))) * _rate;
+                    // Above a Warble of about 2.5 the swing would take the delay below zero, a read
+                    // ahead of the write position, so it is held at zero there.
+                    double mod = Math.Max(0.0, (0.012 + fx.Warble * (0.004 * Math.Sin(2 * Math.PI * _wPhase)
+                                                       + 0.0007 * Math.Sin(2 * Math.PI * _fPhase))) * _rate);
                     // The read position trails the write position by mod samples and wraps around
                     // the ring.
                     double pos = _dw - mod;
