@@ -177,8 +177,10 @@ namespace Camerium
             if (_root != null) UnityEngine.Object.Destroy(_root);
             _root = null;
             Cam = null;
-            // RT is not a child of the rig, so it is released separately.
+            // RT, Display and the profile are not children of the rig, so they are released separately.
             if (RT != null) { RT.Release(); UnityEngine.Object.Destroy(RT); RT = null; }
+            if (Display != null) { Display.Release(); UnityEngine.Object.Destroy(Display); Display = null; }
+            if (_profile != null) { UnityEngine.Object.Destroy(_profile); _profile = null; }
         }
 
         /// <summary>

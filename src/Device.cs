@@ -369,8 +369,10 @@ namespace Camerium
                 _rb.velocity = Vector3.zero;
                 _rb.angularVelocity = Vector3.zero;
             }
+            // The hand's velocity is cleared too, so the release that follows throws nothing.
             Held = false;
             _holdHand = null;
+            _heldVel = Vector3.zero;
             _placed = true;
         }
 

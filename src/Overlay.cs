@@ -274,7 +274,7 @@ namespace Camerium
 
         const int QFx = 3100, QBox = QFx + 50, QText = QFx + 60;
 
-        class T { public Q q; public Texture2D tex; public string s; }
+        class T { public Q q; public Texture2D tex; public string s; public int ax; }
         readonly List<T> _texts = new List<T>();
         int _textUsed;
         bool _osd;
@@ -293,11 +293,12 @@ namespace Camerium
             // placed like Upper.
             int ax = anchor == TextAnchor.UpperRight || anchor == TextAnchor.MiddleRight || anchor == TextAnchor.LowerRight ? 2
                    : anchor == TextAnchor.UpperCenter || anchor == TextAnchor.MiddleCenter || anchor == TextAnchor.LowerCenter ? 1 : 0;
-            // Only a changed string is re-rendered. Colour is applied separately through Col,
-            // since glyphs are drawn in white.
-            if (t.s != s)
+            // Only a changed string or alignment is re-rendered. Colour is applied separately
+            // through Col, since glyphs are drawn in white.
+            if (t.s != s || t.ax != ax)
             {
                 t.s = s;
+                t.ax = ax;
                 // 40 by 64 pixels per character cell. For example, "AB\nC" gives 80 by 128.
                 int w = cols * 40, h = lines.Length * 64;
                 // A new texture only when the size changes.

@@ -120,7 +120,10 @@ namespace Camerium
                 return;
             _stopping = true;
             _stopAt = Time.unscaledTime;
-            _s.Stop();
+            // Readbacks still in flight are handed on first; Update stops the encoder once they
+            // are drained.
+            if (_pending.Count == 0)
+                _s.Stop();
         }
 
         public static void Update()
@@ -130,6 +133,11 @@ namespace Camerium
 
             if (_stopping)
             {
+                // A readback comes back within a few frames; one still out after 1 s never will.
+                try { PollAsync(); }
+                catch { _pending.Clear(); }
+                if (_pending.Count == 0 || Time.unscaledTime - _stopAt > 1f)
+                    _s.Stop();
                 // The 15 s limit guarantees the textures are released even if the encoder never
                 // finishes. Complete then reports that case as a failure.
                 if (_s.Finished || Time.unscaledTime - _stopAt > 15f)
