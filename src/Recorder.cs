@@ -122,8 +122,6 @@ namespace Camerium
             _stopAt = Time.unscaledTime;
             // Readbacks still in flight are handed on first; Update stops the encoder once they
             // are drained.
-            if (_pending.Count == 0)
-                _s.Stop();
         }
 
         public static void Update()
