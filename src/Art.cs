@@ -93,10 +93,10 @@ public static class Art
 
     // atlas layout (2048x1536): per-colour swatch columns, then the panel below
     public static Vector2 Swatch(int col, float shade) =>
-        new((col * 128 + CH) / 2048f, (2f + Mathf.InverseLerp(0.32f, 1.22f, shade) * 251f) / 1536f);
+        new((col * 128 + 64) / 2048f, (2f + Mathf.InverseLerp(0.32f, 1.22f, shade) * 251f) / 1536f);
 
     public static Vector2 Panel(float x, float y) =>
-        new(Mathf.Clamp((x + 0.163f) / 0.326f, 0.002f, 0.998f), (256f + Mathf.Clamp01((y + 0.1019f) / 0.2038f) * 1279f) / 1536f);
+        new(Mathf.Clamp((x + FaceLayout.PanelW / 2f) / FaceLayout.PanelW, 0.002f, 0.998f), (256f + Mathf.Clamp01((y + FaceLayout.PanelH / 2f) / FaceLayout.PanelH) * 1279f) / 1536f);
 
     // UVFn: features on the front plate, swatch everywhere else
     public static MeshKit.UVFn Sw(int col) => (p, n) => Swatch(col, Shade(n));

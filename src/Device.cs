@@ -75,12 +75,12 @@ namespace Camerium
         static void BuildBody(UnityEngine.Transform t)
         {
             var body = new MeshKit();
-            body.RoundedBox(new Vector3(0f, 0f, 0.004f), new Vector3(0.35f, 0.225f, 0.034f), 0.012f, 5, Art.Sw(0));
+            body.RoundedBox(new Vector3(0f, 0f, 0.004f), new Vector3(0.35f, 0.225f, 0.034f), 0.012f, 5, Art.Sw(Art.Body));
             // Inset front panel
-            body.RoundedBox(new Vector3(0f, 0f, -0.0135f), new Vector3(0.332f, 0.207f, 0.004f), 0.003f, 2, Art.Front(8));
+            body.RoundedBox(new Vector3(0f, 0f, -0.0135f), new Vector3(0.332f, 0.207f, 0.004f), 0.003f, 2, Art.Front(Art.PanelDark));
             // Speaker grilles at the top and bottom edges
-            body.RoundedBox(new Vector3(0f, 0.1128f, 0.004f), new Vector3(0.3f, 0.0018f, 0.02f), 0.0008f, 1, Art.Sw(2));
-            body.RoundedBox(new Vector3(0f, -0.1128f, 0.004f), new Vector3(0.3f, 0.0018f, 0.02f), 0.0008f, 1, Art.Sw(2));
+            body.RoundedBox(new Vector3(0f, 0.1128f, 0.004f), new Vector3(0.3f, 0.0018f, 0.02f), 0.0008f, 1, Art.Sw(Art.Orange));
+            body.RoundedBox(new Vector3(0f, -0.1128f, 0.004f), new Vector3(0.3f, 0.0018f, 0.02f), 0.0008f, 1, Art.Sw(Art.Orange));
             // Pistol grips on both sides
             foreach (float s in new[] { -1f, 1f })
             {
@@ -101,15 +101,15 @@ namespace Camerium
                     grip.Add(new Vector3(s * (0.19f + Mathf.Cos(rad) * 0.025f), -0.047f + Mathf.Sin(rad) * 0.025f, 0.004f));
                 }
                 grip.Add(new Vector3(s * 0.16f, -0.072f, 0.004f));
-                body.Tube(grip, 0.0125f, 16, Vector3.forward, Art.Sw(1));
+                body.Tube(grip, 0.0125f, 16, Vector3.forward, Art.Sw(Art.Rubber));
                 // Volume rocker
                 foreach (float r in new[] { 0.072f, -0.072f })
-                    body.RoundedBox(new Vector3(s * 0.172f, r, 0.004f), new Vector3(0.016f, 0.032f, 0.031f), 0.004f, 2, Art.Sw(11));
+                    body.RoundedBox(new Vector3(s * 0.172f, r, 0.004f), new Vector3(0.016f, 0.032f, 0.031f), 0.004f, 2, Art.Sw(Art.DarkMetal));
                 // Four ribs per grip
                 foreach (float dy in new[] { -0.03f, -0.01f, 0.01f, 0.03f })
                     body.Lathe(new Vector3(s * 0.215f, dy - 0.0025f, 0.004f), Vector3.up,
                         new[] { new Vector2(0.0122f, 0f), new Vector2(0.0136f, 0.0008f),
-                                new Vector2(0.0136f, 0.0042f), new Vector2(0.0122f, 0.005f) }, 16, Art.Sw(11));
+                                new Vector2(0.0136f, 0.0042f), new Vector2(0.0122f, 0.005f) }, 16, Art.Sw(Art.DarkMetal));
             }
 
             // Lens - body is a lathe, glass and aperture are thin plates. All of them
@@ -119,43 +119,43 @@ namespace Camerium
             // Lens barrel
             body.Lathe(cam, Vector3.forward,
                 new[] { new Vector2(0.036f, 0f), new Vector2(0.036f, 0.004f),
-                        new Vector2(0.032f, 0.005f), new Vector2(0.032f, 0.01f) }, SEG, Art.Sw(11));
+                        new Vector2(0.032f, 0.005f), new Vector2(0.032f, 0.01f) }, SEG, Art.Sw(Art.DarkMetal));
             // Glass tucked behind the front lip
             body.Lathe(cam + Vector3.forward * 0.01f, Vector3.forward,
-                new[] { new Vector2(0.0325f, 0f), new Vector2(0.0325f, 0.002f) }, SEG, Art.Sw(2));
+                new[] { new Vector2(0.0325f, 0f), new Vector2(0.0325f, 0.002f) }, SEG, Art.Sw(Art.Orange));
             // Rubber ring proud of the face
             body.Lathe(cam + Vector3.forward * 0.012f, Vector3.forward,
                 new[] { new Vector2(0.034f, 0f), new Vector2(0.034f, 0.007f), new Vector2(0.031f, 0.008f),
-                        new Vector2(0.027f, 0.0085f), new Vector2(0.025f, 0.006f) }, SEG, Art.Sw(5));
+                        new Vector2(0.027f, 0.0085f), new Vector2(0.025f, 0.006f) }, SEG, Art.Sw(Art.Metal));
             // Aperture + lens printing behind the glass
             body.Lathe(cam + Vector3.forward * 0.0175f, Vector3.forward,
                 new[] { new Vector2(0.025f, 0f), new Vector2(0.021f, 0.0025f), new Vector2(0.013f, 0.0045f),
-                        new Vector2(0f, 0.0052f) }, SEG, Art.Sw(14));
+                        new Vector2(0f, 0.0052f) }, SEG, Art.Sw(Art.BlueGlass));
             // Flash
-            body.RoundedBox(new Vector3(-0.06f, -0.005f, 0.0255f), new Vector3(0.15f, 0.12f, 0.012f), 0.005f, 3, Art.Sw(11));
-            body.RoundedBox(new Vector3(-0.02f, 0.1155f, 0.008f), new Vector3(0.05f, 0.007f, 0.018f), 0.003f, 2, Art.Sw(11));
+            body.RoundedBox(new Vector3(-0.06f, -0.005f, 0.0255f), new Vector3(0.15f, 0.12f, 0.012f), 0.005f, 3, Art.Sw(Art.DarkMetal));
+            body.RoundedBox(new Vector3(-0.02f, 0.1155f, 0.008f), new Vector3(0.05f, 0.007f, 0.018f), 0.003f, 2, Art.Sw(Art.DarkMetal));
             // Top edge disc (recessed)
             body.Lathe(new Vector3(0.135f, 0.1125f, 0.004f), Vector3.up,
                 new[] { new Vector2(0.01f, 0f), new Vector2(0.01f, 0.003f),
-                        new Vector2(0.008f, 0.0045f), new Vector2(0f, 0.0048f) }, 24, Art.Sw(2));
+                        new Vector2(0.008f, 0.0045f), new Vector2(0f, 0.0048f) }, 24, Art.Sw(Art.Orange));
             // USB-C port on the bottom edge, recessed
-            body.RoundedBox(new Vector3(0f, -0.1145f, 0.004f), new Vector3(0.03f, 0.006f, 0.02f), 0.002f, 2, Art.Sw(11));
+            body.RoundedBox(new Vector3(0f, -0.1145f, 0.004f), new Vector3(0.03f, 0.006f, 0.02f), 0.002f, 2, Art.Sw(Art.DarkMetal));
             // Selfie lens: plate and reflective disc on the back face
             body.Lathe(new Vector3(0f, 0.0985f, -0.015f), Vector3.back,
                 new[] { new Vector2(0.0065f, 0f), new Vector2(0.0065f, 0.0015f),
-                        new Vector2(0.0045f, 0.002f), new Vector2(0f, 0.0028f) }, 24, Art.Sw(6));
+                        new Vector2(0.0045f, 0.002f), new Vector2(0f, 0.0028f) }, 24, Art.Sw(Art.Glass));
             MeshKit.Spawn("Body", t, body.Build("CameriumBody"), _atlasMat);
 
             // REC LED, shown only while recording - see Refresh.
             var led = new MeshKit();
-            led.RoundedBox(new Vector3(-0.152f, 0.1125f, -0.006f), new Vector3(0.009f, 0.004f, 0.006f), 0.0015f, 2, Art.Sw(7));
+            led.RoundedBox(new Vector3(-0.152f, 0.1125f, -0.006f), new Vector3(0.009f, 0.004f, 0.006f), 0.0015f, 2, Art.Sw(Art.Red));
             _recLed = MeshKit.Spawn("RecLed", t, led.Build("RecLed"), _atlasMat);
         }
 
         static void BuildScreen(UnityEngine.Transform t)
         {
-            float x0 = -0.157f, x1 = 0.052f;
-            float y0 = -0.05f, y1 = 0.058f;
+            float x0 = FaceLayout.ScreenL, x1 = FaceLayout.ScreenR;
+            float y0 = FaceLayout.ScreenB, y1 = FaceLayout.ScreenT;
             // The screen sits 0.4 mm in front of the face so it doesn't share a plane with the
             // panel.
             _screen = Gfx.Prim(PrimitiveType.Quad, t,
@@ -184,7 +184,7 @@ namespace Camerium
                     // Faces pointing forward (normal z below -0.7) take the panel art at their
                     // panel position, found by adding the key centre.
                     key.RoundedBox(Vector3.zero, new Vector3(w, h, KeyDepth), 0.0022f, 3,
-                        new MeshKit.UVFn((p, n) => n.z < -0.7f ? Art.Panel(p.x + cx, p.y + cy) : Art.Swatch(4, Art.Shade(n))));
+                        new MeshKit.UVFn((p, n) => n.z < -0.7f ? Art.Panel(p.x + cx, p.y + cy) : Art.Swatch(Art.KeySide, Art.Shade(n))));
                     b.key = MeshKit.Spawn("Key_" + b.id, t, key.Build("Key_" + b.id), _atlasMat);
                     // Centred at -0.0175 with 6 mm depth, the key spans -0.0205 to -0.0145, so its
                     // back sits 1 mm inside the face.
@@ -209,9 +209,9 @@ namespace Camerium
                 if (b.kind == "toggle" && b.key != null)
                 {
                     var on = new MeshKit();
-                    on.RoundedBox(Vector3.zero, new Vector3(0.0035f, 0.0035f, 0.0012f), 0.0012f, 2, Art.Sw(12));
+                    on.RoundedBox(Vector3.zero, new Vector3(0.0035f, 0.0035f, 0.0012f), 0.0012f, 2, Art.Sw(Art.LedOn));
                     var off = new MeshKit();
-                    off.RoundedBox(Vector3.zero, new Vector3(0.0035f, 0.0035f, 0.0012f), 0.0012f, 2, Art.Sw(13));
+                    off.RoundedBox(Vector3.zero, new Vector3(0.0035f, 0.0035f, 0.0012f), 0.0012f, 2, Art.Sw(Art.LedOff));
                     // The toggle LED sits 4 mm in from the key's top-right corner.
                     var ledPos = new Vector3(w / 2f - 0.004f, h / 2f - 0.004f, -0.0034f);
                     b.ledOn = MeshKit.Spawn("LedOn", b.key.transform, on.Build("LedOn"), _atlasMat);

@@ -300,7 +300,7 @@ namespace Camerium
                 t.s = s;
                 t.ax = ax;
                 // 40 by 64 pixels per character cell. For example, "AB\nC" gives 80 by 128.
-                int w = cols * 40, h = lines.Length * 64;
+                int w = cols * Art.CW, h = lines.Length * Art.CH;
                 // A new texture only when the size changes.
                 if (t.tex == null || t.tex.width != w || t.tex.height != h)
                 {
@@ -314,7 +314,7 @@ namespace Camerium
             // For example, size 0.04, two lines and 10 columns give ch 0.1024 and cw 0.32, which
             // keeps the texture's shape.
             float ch = size * 1.28f * lines.Length;
-            float cw = ch * (cols * 40f) / (lines.Length * 64);
+            float cw = ch * (cols * Art.CW) / (lines.Length * Art.CH);
             float cxp = (x - 0.5f) * _a;
             float cy = 0.5f - y;
             // For Lower anchors y is the bottom edge, otherwise it is the top edge.
