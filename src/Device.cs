@@ -12,7 +12,7 @@ namespace Camerium
     /// <summary>The camera body - a PSP-shaped object you can hold in the game.</summary>
     public static class Device
     {
-        public static UnityEngine.GameObject Root;
+        public static GameObject Root;
         public static bool Held;
         static Quaternion _holdRot = Quaternion.identity;
         static readonly bool[] _gripPrev = new bool[2];
@@ -72,7 +72,7 @@ namespace Camerium
             Core.Log.Msg($"Device built: {Btns.Count} controls, {rends} renderers, {Gfx.ShaderInfo}, art {Art.Ready}");
         }
 
-        static void BuildBody(UnityEngine.Transform t)
+        static void BuildBody(Transform t)
         {
             var body = new MeshKit();
             body.RoundedBox(new Vector3(0f, 0f, 0.004f), new Vector3(0.35f, 0.225f, 0.034f), 0.012f, 5, Art.Sw(Art.Body));
@@ -152,7 +152,7 @@ namespace Camerium
             _recLed = MeshKit.Spawn("RecLed", t, led.Build("RecLed"), _atlasMat);
         }
 
-        static void BuildScreen(UnityEngine.Transform t)
+        static void BuildScreen(Transform t)
         {
             float x0 = FaceLayout.ScreenL, x1 = FaceLayout.ScreenR;
             float y0 = FaceLayout.ScreenB, y1 = FaceLayout.ScreenT;
@@ -382,7 +382,8 @@ namespace Camerium
         /// <summary>
         /// World-space aperture pose; falls back to the main camera when the model is gone.
         /// </summary>
-        public static void LensPose(bool selfie, out UnityEngine.Vector3 pos, out UnityEngine.Quaternion rot) {
+        public static void LensPose(bool selfie, out Vector3 pos, out Quaternion rot)
+        {
             var l = selfie ? _selfie : _lens;
             // Without the lens transform, the main camera's pose is used, or the origin if there
             // is no camera.
@@ -396,8 +397,8 @@ namespace Camerium
         public static void Update(Camera main)
         {
             if (Root == null) return;
-            bool onEye = S.ShowCameraModel;
-            if (Root.activeSelf != onEye) Root.SetActive(onEye);
+            bool shown = S.ShowCameraModel;
+            if (Root.activeSelf != shown) Root.SetActive(shown);
             // Device size is clamped to 0.4–2.5 before it becomes the uniform scale.
             var want = Vector3.one * Mathf.Clamp(S.DeviceSize, 0.4f, 2.5f);
             if (Root.transform.localScale != want) Root.transform.localScale = want;
@@ -414,7 +415,7 @@ namespace Camerium
             try { HandleGrab(); } catch (Exception e) { Core.Log.Warning("Device grab: " + e.Message); }
             // A hidden device can still be grabbed and carried, but poking and display updates are
             // skipped.
-            if (!onEye) return;
+            if (!shown) return;
             // Each half guarded separately: one throwing must not starve the other.
             try { HandlePoke(); } catch (Exception e) { Core.Log.Warning("Device poke: " + e.Message); }
             try { Refresh(); } catch (Exception e) { Core.Log.Warning("Device refresh: " + e.Message); }
@@ -463,12 +464,12 @@ namespace Camerium
                 {
                     // Grab whichever half you squeezed - left or right end.
                     // Grab radius scales with the device.
-                    float rr = 0.11f * Root.transform.localScale.x;
+                    float grabRadius = 0.11f * Root.transform.localScale.x;
                     // The grab points are the two grip ends, ±0.205 along local X.
                     Vector3 gl = Root.transform.TransformPoint(new Vector3(-0.205f, 0f, 0.004f));
                     Vector3 gr = Root.transform.TransformPoint(new Vector3( 0.205f, 0f, 0.004f));
-                    if (Mathf.Min(UnityEngine.Vector3.Distance(ht.position, gl),
-                                  UnityEngine.Vector3.Distance(ht.position, gr)) < rr)
+                    if (Mathf.Min(Vector3.Distance(ht.position, gl),
+                                  Vector3.Distance(ht.position, gr)) < grabRadius)
                     {
                         Held = true; _holdHand = ht;
                         // The offset is kept in hand-local space, so the device keeps the exact
@@ -598,8 +599,8 @@ namespace Camerium
                 // The stuck timer only runs while blocked and more than 0.35 m (times device
                 // scale) from the hand. After 0.6 s of that, or when the hand is 1.5 m or more
                 // away, the device snaps to the hand.
-                if (_blocked && UnityEngine.Vector3.Distance(target, want) > 0.35f * Root.transform.localScale.x)
-                    _stuckTime = (_stuckTime + Time.deltaTime);
+                if (_blocked && Vector3.Distance(target, want) > 0.35f * Root.transform.localScale.x)
+                    _stuckTime += Time.deltaTime;
                 else _stuckTime = 0f;
                 if (_stuckTime > 0.6f || dist >= 1.5f) { want = target; _stuckTime = 0f; _blocked = false; }
             }
@@ -612,15 +613,15 @@ namespace Camerium
             // The floor keeps the velocity division finite when deltaTime is zero.
             float dt = Mathf.Max(Time.deltaTime, 0.0001f);
             // Smoothed hand velocity, carried over on release.
-            if (_wasHeld && sweep) _heldVel = UnityEngine.Vector3.Lerp(_heldVel, (want - _lastHeldPos) / dt, 0.5f);
+            if (_wasHeld && sweep) _heldVel = Vector3.Lerp(_heldVel, (want - _lastHeldPos) / dt, 0.5f);
             // Late ticks don't move the reference point, so the next full tick measures a whole
             // frame of motion.
             if (sweep || !_wasHeld) _lastHeldPos = want;
             // Velocity is zeroed while blocked so the physics step doesn't push into the obstacle.
             // Otherwise it is the smoothed hand velocity, capped at 15 m/s.
-            _rb.velocity = _blocked ? UnityEngine.Vector3.zero
-                                    : UnityEngine.Vector3.ClampMagnitude(_heldVel, 15f);
-            _rb.angularVelocity = UnityEngine.Vector3.zero;
+            _rb.velocity = _blocked ? Vector3.zero
+                                    : Vector3.ClampMagnitude(_heldVel, 15f);
+            _rb.angularVelocity = Vector3.zero;
             _wasHeld = true;
         }
 
@@ -649,7 +650,7 @@ namespace Camerium
                 _lastHeldPos = Vector3.zero;
                 _rb.interpolation = RigidbodyInterpolation.Interpolate;
                 // The device keeps the hand's velocity, with a hard cap.
-                _rb.velocity = UnityEngine.Vector3.ClampMagnitude(_heldVel, 12f);
+                _rb.velocity = Vector3.ClampMagnitude(_heldVel, 12f);
                 _heldVel = Vector3.zero;
             }
             if (_rb.isKinematic) _rb.isKinematic = false;
@@ -744,7 +745,7 @@ namespace Camerium
                 // The larger of the two depths is the point that has reached furthest toward the
                 // panel.
                 float closest = Mathf.Max(depth, fingerDepth);
-                UnityEngine.Vector3 deepL = fingerDepth > depth ? fingerL : tipL;
+                Vector3 deepL = fingerDepth > depth ? fingerL : tipL;
                 bool hover = deepL.x > -0.165f && deepL.x < 0.165f && deepL.y > -0.1f && deepL.y < 0.1f;
                 // Re-arm only after a real retreat.
                 if (hover && closest < -0.025f && closest > -0.15f) { if (!_pokeInside[h]) _armed[h] = true; }
@@ -752,7 +753,7 @@ namespace Camerium
 
                 // What is the fingertip inside right now? (Generous rectangle: the key
                 // plus three millimetres.)
-                Device.Btn over = null;
+                Btn over = null;
                 // Keys are only looked up between 1.6 cm in front of the key tops and 3 cm behind
                 // them. The first matching key in list order wins.
                 if (closest >= -0.016f && closest < 0.03f)
