@@ -87,8 +87,7 @@ public static class Art
         float d = Mathf.Max(0f, Vector3.Dot(n, LightDir));
         // This clamp range must match the InverseLerp range in Swatch, or the swatch rows would
         // saturate.
-        float f = Mathf.Clamp(0.4f + 0.62f * d + 0.10f * (n.y * 0.5f + 0.5f) + 0.08f * Mathf.Max(0f, -n.z), 0.32f, 1.22f);
-        return f;
+        return Mathf.Clamp(0.4f + 0.62f * d + 0.10f * (n.y * 0.5f + 0.5f) + 0.08f * Mathf.Max(0f, -n.z), 0.32f, 1.22f);
     }
 
     // atlas layout (2048x1536): per-colour swatch columns, then the panel below

@@ -13,7 +13,7 @@ namespace Camerium
 {
     public class Core : MelonMod
     {
-        public static MelonLoader.MelonLogger.Instance Log;
+        public static MelonLogger.Instance Log;
         public static Settings S = new Settings();
         static float _saveTimer = -1f;
 

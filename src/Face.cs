@@ -218,8 +218,7 @@ namespace Camerium
             // The null check uses Unity's overload, so a destroyed cached texture is rebuilt
             // instead of returned.
             if (SolidCache.TryGetValue(key, out t) && t != null) return t;
-            Color32 p = c32;
-            t = Make(4, 4, (x, y) => p, FilterMode.Point);
+            t = Make(4, 4, (x, y) => c32, FilterMode.Point);
             SolidCache[key] = t;
             return t;
         }

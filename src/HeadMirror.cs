@@ -59,7 +59,7 @@ public static class HeadMirror
         bool broken = _pairs.Count > 0 && (_pairs[0].orig == null || _head == null);
         // A built copy is not rebuilt on the 2 s timer. The timer only retries while nothing was
         // copied.
-        if ((av != _avatar || layer != _layer || broken || (Time.unscaledTime > _nextCheck && _pairs.Count == 0)))
+        if (av != _avatar || layer != _layer || broken || (Time.unscaledTime > _nextCheck && _pairs.Count == 0))
         {
             // Set before Build, so a Build that throws waits 2 s before the next try.
             _nextCheck = Time.unscaledTime + 2f;
@@ -122,7 +122,7 @@ public static class HeadMirror
             mine.rootBone = Remap(src.rootBone);
             if (bones != null)
             {
-                var nb = new Il2CppReferenceArray<Transform>((long)bones.Length);
+                var nb = new Il2CppReferenceArray<Transform>(bones.Length);
                 for (int k = 0; k < bones.Length; k++) nb[k] = Remap(bones[k]);
                 mine.bones = nb;
             }

@@ -7,7 +7,7 @@ public static class Hud
     public static void OnEffectChanged() { }
 
     private static GUIStyle _style;
-    private static UnityEngine.Font _osdFont;
+    private static Font _osdFont;
     private static bool _osdTried;
     private static readonly System.Random Rng = new();
     private static float _bandY = 0.3f, _bandSpeed = 0.05f;
@@ -32,7 +32,7 @@ public static class Hud
         {
             // Font creation is tried only once, even if it fails. A null font leaves the style's
             // own font in place.
-            if (_osd && !_osdTried) { _osdTried = true; try { _osdFont = UnityEngine.Font.CreateDynamicFontFromOSFont(new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray(new[] { "Consolas", "Lucida Console", "Courier New" }), 32); } catch { } }
+            if (_osd && !_osdTried) { _osdTried = true; try { _osdFont = Font.CreateDynamicFontFromOSFont(new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray(new[] { "Consolas", "Lucida Console", "Courier New" }), 32); } catch { } }
             // The font is restored at the end, so the shared style is left as found for the next
             // call.
             var restoreFont = _style.font;

@@ -211,11 +211,10 @@ namespace Camerium
             sc.CreateFunction("Grip a handle = hold camera", Grey, () => { });
             sc.CreateFunction("Poke screen buttons w/ finger", Grey, () => { });
 
-            root.CreateFunction("Reset All Settings", Red, () => Menu_Confirm("Reset Camerium?", "All settings go back to defaults.", () =>
+            root.CreateFunction("Reset All Settings", Red, () => Confirm("Reset Camerium?", "All settings go back to defaults.", () =>
             {
-                bool en = S.Enabled;
                 // A fresh Settings holds the defaults. Only the on/off state is carried over.
-                Core.S = new Settings { Enabled = en };
+                Core.S = new Settings { Enabled = S.Enabled };
                 AfterBulkChange();
             }));
         }
@@ -252,7 +251,7 @@ namespace Camerium
 
         // ---- builders that wire control values both ways --------------------
 
-        private static void Menu_Confirm(string title, string msg, Action yes)
+        private static void Confirm(string title, string msg, Action yes)
         {
             // If the dialog cannot be shown, the action runs at once without confirmation.
             try { BoneLib.BoneMenu.Menu.DisplayDialog(title, msg, null, yes, null); }
@@ -264,7 +263,7 @@ namespace Camerium
             // The starting value is read once here. Later outside changes reach the control only
             // through Sync.
             var el = p.CreateBool(name, c, get(), v => { set(v); Core.Changed(); });
-            Bindings.Add((el, () => (object)get()));
+            Bindings.Add((el, () => get()));
         }
 
         private static void Float(Page p, string name, Color c, Func<float> get, Action<float> set,
@@ -276,13 +275,13 @@ namespace Camerium
                 if (reapply) CameraRig.ApplyEffect();
                 Core.Changed();
             });
-            Bindings.Add((el, () => (object)get()));
+            Bindings.Add((el, () => get()));
         }
 
         private static void Int(Page p, string name, Color c, Func<int> get, Action<int> set, int inc, int min, int max)
         {
             var el = p.CreateInt(name, c, get(), inc, min, max, v => { set(v); Core.Changed(); });
-            Bindings.Add((el, () => (object)get()));
+            Bindings.Add((el, () => get()));
         }
 
         /// <summary>
@@ -291,7 +290,7 @@ namespace Camerium
         private static void Enum<T>(Page p, string name, Color c, Func<T> get, Action<Enum> set) where T : Enum
         {
             var el = p.CreateEnum(name, c, get(), v => { set(v); Core.Changed(); });
-            Bindings.Add((el, () => (object)get()));
+            Bindings.Add((el, () => get()));
         }
 
         private static void Str(Page p, string name, Color c, Func<string> get, Action<string> set)
@@ -299,7 +298,7 @@ namespace Camerium
             var el = p.CreateString(name, c, get() ?? "", v => { set(v); Core.Changed(); });
             // Null text is shown and synced as an empty string, so the control never receives
             // null.
-            Bindings.Add((el, () => (object)(get() ?? "")));
+            Bindings.Add((el, () => get() ?? ""));
         }
 
         /// <summary>Push current setting values into visible controls.</summary>
@@ -352,7 +351,7 @@ namespace Camerium
                             // The field must match the Value property's type. With no Value
                             // property at all, no field is accepted and the control is left alone.
                             if (vprop == null || f.FieldType != vprop.PropertyType) continue;
-                            var ff = f; set = (o, val) => ff.SetValue(o, val); break;
+                            set = (o, val) => f.SetValue(o, val); break;
                         }
                     }
                 }

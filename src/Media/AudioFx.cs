@@ -63,7 +63,7 @@ namespace Camerium.Media
                 _rng ^= _rng << 5;
                 // Each draw lies in [-1, 1). The average of three stays in that range but clusters
                 // near zero.
-                n += ((_rng) & 0xFFFF) / 32768f - 1f;
+                n += (_rng & 0xFFFF) / 32768f - 1f;
             }
             return n / 3f;
         }
