@@ -18,7 +18,7 @@ namespace Camerium
         Transform _root;
         int _layer;
 
-        class Q // one pre-made effect quad and its material, toggled on and off each frame
+        class Quad // one pre-made effect quad and its material, toggled on and off each frame
         {
             public GameObject go;
             public Material m;
@@ -26,8 +26,8 @@ namespace Camerium
             public Color col;
         }
 
-        Q _scan, _noise, _cnoise, _blocks, _specks, _band, _head, _lift, _edge;
-        Q _lbTop, _lbBot, _flash;
+        Quad _scan, _noise, _cnoise, _blocks, _specks, _band, _head, _lift, _edge;
+        Quad _lbTop, _lbBot, _flash;
 
         readonly System.Random _rng = new System.Random();
         int _blockIdx;
@@ -67,10 +67,10 @@ namespace Camerium
             catch (Exception e) { Core.Log.Warning("Overlay build failed, using desktop overlay: " + e.Message); I = null; }
         }
 
-        Q Fx(Texture tex, int queue)
+        Quad Fx(Texture tex, int queue)
         {
             var go = Gfx.Prim(PrimitiveType.Quad, _root, Vector3.zero, Vector3.one, Color.white, default, Gfx.Blend, queue, _layer);
-            var q = new Q { go = go, m = go.GetComponent<MeshRenderer>().sharedMaterial, mesh = go.GetComponent<MeshFilter>().mesh };
+            var q = new Quad { go = go, m = go.GetComponent<MeshRenderer>().sharedMaterial, mesh = go.GetComponent<MeshFilter>().mesh };
             Gfx.SetTex(q.m, tex);
             // Quads start hidden. Frame turns on only the ones that are in use.
             go.SetActive(false);
@@ -80,31 +80,31 @@ namespace Camerium
         /// <summary>
         /// Only touches the object when the state actually changes.
         /// </summary>
-        static void Show(Q q, bool on) { if (q.go.activeSelf != on) q.go.SetActive(on); }
+        static void Show(Quad q, bool on) { if (q.go.activeSelf != on) q.go.SetActive(on); }
 
         /// <summary>
         /// The cached colour skips repeated material writes.
         /// </summary>
-        void Col(Q q, Color c) { if (q.col == c) return; q.col = c; Gfx.SetColor(q.m, c); }
+        void Col(Quad q, Color c) { if (q.col == c) return; q.col = c; Gfx.SetColor(q.m, c); }
 
         /// <summary>
         /// Units are screen heights, measured from the screen centre with y up, so the full width
         /// equals the aspect.
         /// </summary>
-        static void Place(Q q, float cx, float cy, float w, float h, float rotZ = 0f)
+        static void Place(Quad q, float cx, float cy, float w, float h, float rotZ = 0f)
         {
             q.go.transform.localPosition = new Vector3(cx, cy, 0f);
             q.go.transform.localScale = new Vector3(w, h, 1f);
             q.go.transform.localEulerAngles = new Vector3(0f, 0f, rotZ);
         }
 
-        float _a = 4f / 3f;
+        float _aspect = 4f / 3f;
 
         public void Frame(Camera cam, EffectProfile fx, RenderTexture rt)
         {
             if (_root == null || cam == null || rt == null) return;
             // The aspect comes from the render texture, not from the camera.
-            _a = rt.width / (float)rt.height;
+            _aspect = rt.width / (float)rt.height;
             // Sits just past the near plane so the quads aren't clipped.
             float z = Mathf.Max(cam.nearClipPlane * 1.6f, 0.02f);
             // Frustum height at distance z. For example, fov 60 and z=0.05 give 0.0577, so one
@@ -116,14 +116,13 @@ namespace Camerium
 
             float s = Mathf.Clamp(S.EffectStrength, 0f, 2f);
             bool on = S.OverlayFx;
-            float aspect = _a;
 
             Show(_lift, on && fx.BlackLift > 0f);
             if (_lift.go.activeSelf)
             {
                 Color lc = fx.LiftColor; lc.a = Mathf.Clamp01(fx.BlackLift * s);
                 Col(_lift, lc);
-                Place(_lift, 0f, 0f, aspect, 1f);
+                Place(_lift, 0f, 0f, _aspect, 1f);
             }
 
             bool edge = S.Mode == CamMode.Headcam && S.HelmetEdge && (S.HeadMount == HeadMount.Side || S.HeadMount == HeadMount.Top);
@@ -132,8 +131,8 @@ namespace Camerium
             {
                 Col(_edge, Color.white);
                 // The side mount covers the left 40% of the width.
-                if (S.HeadMount == HeadMount.Side) Place(_edge, -aspect * 0.5f + aspect * 0.2f, 0f, aspect * 0.4f, 1f, 0f);
-                else Place(_edge, 0f, 0.3f, 0.4f, aspect, -90f); // top mount, strip along the top edge, turned so it runs horizontal
+                if (S.HeadMount == HeadMount.Side) Place(_edge, -_aspect * 0.5f + _aspect * 0.2f, 0f, _aspect * 0.4f, 1f, 0f);
+                else Place(_edge, 0f, 0.3f, 0.4f, _aspect, -90f); // top mount, strip along the top edge, turned so it runs horizontal
             }
 
             Show(_blocks, on && fx.Blocks > 0f);
@@ -153,7 +152,7 @@ namespace Camerium
                     Gfx.SetUV(_blocks.mesh, (float)_rng.NextDouble(), (float)_rng.NextDouble(), rt.width / 8f / 48f, rt.height / 8f / 36f);
                 }
                 Col(_blocks, new Color(1f, 1f, 1f, Mathf.Clamp01(fx.Blocks * s)));
-                Place(_blocks, 0f, 0f, aspect, 1f);
+                Place(_blocks, 0f, 0f, _aspect, 1f);
             }
 
             Show(_specks, on && fx.Specks > 0f);
@@ -163,7 +162,7 @@ namespace Camerium
                 Gfx.SetTex(_specks.m, Gfx.Specks[_rng.Next(4)]);
                 Gfx.SetUV(_specks.mesh, (float)_rng.NextDouble(), (float)_rng.NextDouble(), rt.width / 2.5f / 96f, rt.height / 2.5f / 72f);
                 Col(_specks, new Color(1f, 1f, 1f, Mathf.Clamp01(fx.Specks * s)));
-                Place(_specks, 0f, 0f, aspect, 1f);
+                Place(_specks, 0f, 0f, _aspect, 1f);
             }
 
             Show(_noise, on && fx.Noise > 0f);
@@ -174,7 +173,7 @@ namespace Camerium
                 // GrainBoost can push the alpha past 1, which the clamp caps.
                 Color nc = fx.NoiseTint; nc.a = Mathf.Clamp01(fx.Noise * s * S.GrainBoost);
                 Col(_noise, nc);
-                Place(_noise, 0f, 0f, aspect, 1f);
+                Place(_noise, 0f, 0f, _aspect, 1f);
             }
             Show(_cnoise, on && fx.ColorNoise > 0f);
             if (_cnoise.go.activeSelf)
@@ -184,7 +183,7 @@ namespace Camerium
                 // gives 0.67 by 2.
                 Gfx.SetUV(_cnoise.mesh, (float)_rng.NextDouble(), (float)_rng.NextDouble(), rt.width / 6f / 160f, rt.height / 2f / 120f);
                 Col(_cnoise, new Color(1f, 1f, 1f, Mathf.Clamp01(fx.ColorNoise * s * S.GrainBoost)));
-                Place(_cnoise, 0f, 0f, aspect, 1f);
+                Place(_cnoise, 0f, 0f, _aspect, 1f);
             }
 
             Show(_scan, on && fx.Scanlines > 0f);
@@ -192,7 +191,7 @@ namespace Camerium
             {
                 Gfx.SetUV(_scan.mesh, 0f, 0f, 1f, rt.height / 2f); // one alternating pair per pixel row
                 Col(_scan, new Color(1f, 1f, 1f, Mathf.Clamp01(fx.Scanlines * s)));
-                Place(_scan, 0f, 0f, aspect, 1f);
+                Place(_scan, 0f, 0f, _aspect, 1f);
             }
 
             bool trk = on && fx.Tracking > 0f;
@@ -208,31 +207,31 @@ namespace Camerium
                 Col(_band, new Color(1f, 1f, 1f, Mathf.Clamp01(fx.Tracking * s)));
                 // Converts the top-down fraction to centre units. The 2% extra width covers the
                 // wobble.
-                Place(_band, wobble, 0.5f - _bandY, aspect * 1.02f, 0.06f);
+                Place(_band, wobble, 0.5f - _bandY, _aspect * 1.02f, 0.06f);
                 Gfx.SetUV(_head.mesh, (float)_rng.NextDouble(), 0f, 2.5f, 1f);
                 Col(_head, new Color(1f, 1f, 1f, Mathf.Clamp01(fx.Tracking * 0.8f * s)));
                 // -0.5 plus half of 0.025 gives -0.4875.
-                Place(_head, wobble * 3f, -0.4875f, aspect * 1.04f, 0.025f); // thin strip resting on the bottom edge
+                Place(_head, wobble * 3f, -0.4875f, _aspect * 1.04f, 0.025f); // thin strip resting on the bottom edge
             }
 
             // A profile's letterbox overrides the setting, which falls back to 2.39.
             float lb = fx.Letterbox > 0f ? fx.Letterbox : (S.Letterbox ? 2.39f : 0f);
             // Bars only appear when the picture is narrower than the target ratio.
-            bool box = lb > 0f && aspect < lb;
+            bool box = lb > 0f && _aspect < lb;
             Show(_lbTop, box); Show(_lbBot, box);
             if (box)
             {
                 // For example, 16:9 against 2.39 gives 0.128 of the height per bar.
-                float strip = (1f - aspect / lb) * 0.5f;
+                float strip = (1f - _aspect / lb) * 0.5f;
                 Col(_lbTop, Color.black); Col(_lbBot, Color.black);
-                Place(_lbTop, 0f, 0.5f - strip * 0.5f, aspect * 1.01f, strip);
-                Place(_lbBot, 0f, -0.5f + strip * 0.5f, aspect * 1.01f, strip);
+                Place(_lbTop, 0f, 0.5f - strip * 0.5f, _aspect * 1.01f, strip);
+                Place(_lbBot, 0f, -0.5f + strip * 0.5f, _aspect * 1.01f, strip);
             }
 
             bool fl = CameraRig.FlashTimer > 0f;
             Show(_flash, fl);
             // Full brightness while the timer is at or above 0.18, then a linear fade to zero.
-            if (fl) { Col(_flash, new Color(1f, 1f, 1f, Mathf.Clamp01(CameraRig.FlashTimer / 0.18f))); Place(_flash, 0f, 0f, aspect, 1f); }
+            if (fl) { Col(_flash, new Color(1f, 1f, 1f, Mathf.Clamp01(CameraRig.FlashTimer / 0.18f))); Place(_flash, 0f, 0f, _aspect, 1f); }
 
             // The pools refill from the start every frame. Slots left over after the HUD draws are
             // hidden, even if drawing threw.
@@ -243,12 +242,12 @@ namespace Camerium
             for (int i = _textUsed; i < _texts.Count; i++) { Show(_texts[i].q, false); }
         }
 
-        public float Aspect => _a;
+        public float Aspect => _aspect;
 
         public bool Osd { set { _osd = value; } }
 
-        readonly List<Q> _boxes = new List<Q>();
-        readonly List<Q> _dots = new List<Q>();
+        readonly List<Quad> _boxes = new List<Quad>();
+        readonly List<Quad> _dots = new List<Quad>();
         int _boxUsed, _dotUsed;
 
         public void Box(float x, float y, float w, float h, Color c)
@@ -259,7 +258,7 @@ namespace Camerium
             Show(q, true); Col(q, c);
             // x, y, w and h are fractions of the screen, from the top-left, y down. For example,
             // (0,0,0.1,0.1) at aspect 1.6 is centred at (-0.72,0.45) with size 0.16 by 0.1.
-            Place(q, (x + w / 2f - 0.5f) * _a, 0.5f - (y + h / 2f), w * _a, h);
+            Place(q, (x + w / 2f - 0.5f) * _aspect, 0.5f - (y + h / 2f), w * _aspect, h);
         }
 
         public void Dot(float x, float y, float size, Color c)
@@ -269,13 +268,13 @@ namespace Camerium
             Show(q, true); Col(q, c);
             // size isn't multiplied by the aspect, so dots stay round. x and y mark the dot's
             // top-left corner.
-            Place(q, (x - 0.5f) * _a + size / 2f, 0.5f - y - size / 2f, size, size);
+            Place(q, (x - 0.5f) * _aspect + size / 2f, 0.5f - y - size / 2f, size, size);
         }
 
         const int QFx = 3100, QBox = QFx + 50, QText = QFx + 60;
 
-        class T { public Q q; public Texture2D tex; public string s; public int ax; }
-        readonly List<T> _texts = new List<T>();
+        class TextSlot { public Quad q; public Texture2D tex; public string s; public int ax; }
+        readonly List<TextSlot> _texts = new List<TextSlot>();
         int _textUsed;
         bool _osd;
 
@@ -283,7 +282,7 @@ namespace Camerium
         {
             // Null or empty text takes no slot.
             if (string.IsNullOrEmpty(s)) return;
-            if (_textUsed >= _texts.Count) _texts.Add(new T { q = Fx(Gfx.White, QText) });
+            if (_textUsed >= _texts.Count) _texts.Add(new TextSlot { q = Fx(Gfx.White, QText) });
             var t = _texts[_textUsed++];
             Show(t.q, true);
             var lines = s.Split('\n');
@@ -315,7 +314,7 @@ namespace Camerium
             // keeps the texture's shape.
             float ch = size * 1.28f * lines.Length;
             float cw = ch * (cols * Art.CW) / (lines.Length * Art.CH);
-            float cxp = (x - 0.5f) * _a;
+            float cxp = (x - 0.5f) * _aspect;
             float cy = 0.5f - y;
             // For Lower anchors y is the bottom edge, otherwise it is the top edge.
             float pcy = anchor == TextAnchor.LowerLeft || anchor == TextAnchor.LowerCenter || anchor == TextAnchor.LowerRight ? cy + ch / 2f : cy - ch / 2f;

@@ -20,11 +20,11 @@ namespace Camerium
         /// Busy stays true through the stopping phase until Complete clears the session. Active
         /// goes false as soon as Stop is called.
         /// </summary>
-        public static bool Busy => _s != null;
-        public static bool Active => _s != null && !_stopping;
-        public static bool VoiceOn => _s != null && !_stopping && _s.HasVoice;
+        public static bool Busy => _session != null;
+        public static bool Active => _session != null && !_stopping;
+        public static bool VoiceOn => _session != null && !_stopping && _session.HasVoice;
 
-        private static Media.RecordSession _s;
+        private static Media.RecordSession _session;
         private static RenderTexture _rt;
         private static Texture2D _tex;
         private static float _next;
@@ -43,7 +43,7 @@ namespace Camerium
 
         public static bool Start()
         {
-            if (_s != null)
+            if (_session != null)
                 return false;
 
             var src = CameraRig.Display != null ? CameraRig.Display : CameraRig.RT;
@@ -75,33 +75,33 @@ namespace Camerium
             Directory.CreateDirectory(VideoFolder);
             var file = Path.Combine(VideoFolder, $"Camerium_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_{S.Effect}.mp4");
 
-            _s = new Media.RecordSession(file, w, h, _fps, bitrate, S.RecordAudio, S.RecordVoice,
+            _session = new Media.RecordSession(file, w, h, _fps, bitrate, S.RecordAudio, S.RecordVoice,
                 S.GameVolume, S.VoiceVolume);
 
-            if (!_s.Start())
+            if (!_session.Start())
             {
-                Core.Log.Error("Recording failed to start: " + _s.Error);
-                Core.Notify("Recording failed", _s.Error ?? "unknown error");
-                _s = null;
+                Core.Log.Error("Recording failed to start: " + _session.Error);
+                Core.Notify("Recording failed", _session.Error ?? "unknown error");
+                _session = null;
                 return false;
             }
             // An audio failure does not abort the recording; it continues as video only.
-            if (_s.AudioError != null)
+            if (_session.AudioError != null)
             {
-                Core.Log.Warning("Recording without sound: " + _s.AudioError);
-                Core.Notify("Recording (no sound)", "Couldn't capture audio: " + _s.AudioError);
+                Core.Log.Warning("Recording without sound: " + _session.AudioError);
+                Core.Notify("Recording (no sound)", "Couldn't capture audio: " + _session.AudioError);
             }
-            else if (S.RecordVoice && !_s.HasVoice)
+            else if (S.RecordVoice && !_session.HasVoice)
             {
-                Core.Log.Warning("Recording without voice: " + _s.VoiceError);
-                Core.Notify("Recording (no mic)", "Couldn't open your microphone: " + _s.VoiceError);
+                Core.Log.Warning("Recording without voice: " + _session.VoiceError);
+                Core.Notify("Recording (no mic)", "Couldn't open your microphone: " + _session.VoiceError);
             }
 
             // DontUnloadUnusedAsset keeps the targets alive through Resources.UnloadUnusedAssets
             // calls during the recording.
-            _rt = new RenderTexture(_s.Width, _s.Height, 0, RenderTextureFormat.ARGB32) { hideFlags = HideFlags.DontUnloadUnusedAsset };
+            _rt = new RenderTexture(_session.Width, _session.Height, 0, RenderTextureFormat.ARGB32) { hideFlags = HideFlags.DontUnloadUnusedAsset };
             _rt.Create();
-            _tex = new Texture2D(_s.Width, _s.Height, TextureFormat.RGBA32, false) { hideFlags = HideFlags.DontUnloadUnusedAsset };
+            _tex = new Texture2D(_session.Width, _session.Height, TextureFormat.RGBA32, false) { hideFlags = HideFlags.DontUnloadUnusedAsset };
             // Starting at the current time makes the first Update capture a frame straight away.
             _next = Time.unscaledTime;
             _stopping = false;
@@ -110,13 +110,13 @@ namespace Camerium
             // recording.
             _async = SystemInfo.supportsAsyncGPUReadback;
             _soundFor = -2;
-            Core.Log.Msg($"Recording {_s.Width}x{_s.Height}@{_fps} {bitrate / 1000}kbps game={_s.AudioError == null && S.RecordAudio} voice={_s.HasVoice} -> {file}");
+            Core.Log.Msg($"Recording {_session.Width}x{_session.Height}@{_fps} {bitrate / 1000}kbps game={_session.AudioError == null && S.RecordAudio} voice={_session.HasVoice} -> {file}");
             return true;
         }
 
         public static void Stop()
         {
-            if (_s == null || _stopping)
+            if (_session == null || _stopping)
                 return;
             _stopping = true;
             _stopAt = Time.unscaledTime;
@@ -126,7 +126,7 @@ namespace Camerium
 
         public static void Update()
         {
-            if (_s == null)
+            if (_session == null)
                 return;
 
             if (_stopping)
@@ -135,17 +135,17 @@ namespace Camerium
                 try { PollAsync(); }
                 catch { _pending.Clear(); }
                 if (_pending.Count == 0 || Time.unscaledTime - _stopAt > 1f)
-                    _s.Stop();
+                    _session.Stop();
                 // The 15 s limit guarantees the textures are released even if the encoder never
                 // finishes. Complete then reports that case as a failure.
-                if (_s.Finished || Time.unscaledTime - _stopAt > 15f)
+                if (_session.Finished || Time.unscaledTime - _stopAt > 15f)
                     Complete();
                 return;
             }
 
-            if (_s.Error != null)
+            if (_session.Error != null)
             {
-                Core.Notify("Recording failed", _s.Error);
+                Core.Notify("Recording failed", _session.Error);
                 Stop();
                 return;
             }
@@ -171,7 +171,7 @@ namespace Camerium
             if (sfxIdx != _soundFor)
             {
                 _soundFor = sfxIdx;
-                _s.SetAudioFx(S.EffectAudio ? EffectProfile.SoundFor(S.Effect) : null);
+                _session.SetAudioFx(S.EffectAudio ? EffectProfile.SoundFor(S.Effect) : null);
             }
 
             try
@@ -223,13 +223,13 @@ namespace Camerium
 
         private static void UpdateVoiceSpatial()
         {
-            if (!_s.HasVoice)
+            if (!_session.HasVoice)
                 return;
             var listener = CameraRig.MainCam();
             if (!S.VoiceDistance || listener == null || CameraRig.Cam == null)
             {
                 // Unity gain and a 20 kHz cutoff leave the voice unfiltered.
-                _s.SetVoiceSpatial(1f, 20000f);
+                _session.SetVoiceSpatial(1f, 20000f);
                 return;
             }
 
@@ -266,7 +266,7 @@ namespace Camerium
             float cutoff = 20000f / (1f + d * 0.9f);
             gain *= Mathf.Lerp(1f, 0.45f, _occl);
             cutoff *= Mathf.Lerp(1f, 0.30f, _occl);
-            _s.SetVoiceSpatial(Mathf.Max(gain, 0.02f), Mathf.Max(cutoff, 300f));
+            _session.SetVoiceSpatial(Mathf.Max(gain, 0.02f), Mathf.Max(cutoff, 300f));
         }
 
         // Collider-only ray test from the in-world mic to the listener. Skips the player's
@@ -321,7 +321,7 @@ namespace Camerium
             if (_pending.Count >= 5)
                 return; // readback can't keep up; drop the capture rate rather than queue forever
             var req = AsyncGPUReadback.Request(_rt, 0, TextureFormat.RGBA32);
-            _pending.Add((req, _s.Now));
+            _pending.Add((req, _session.Now));
         }
 
         private static void PollAsync()
@@ -337,13 +337,13 @@ namespace Camerium
                 if (req.hasError)
                     continue;
 
-                var frame = _s.Rent();
+                var frame = _session.Rent();
                 var ptr = req.GetDataRaw(0);
                 // Readbacks with no data or too few bytes are skipped without pushing a frame.
                 if (ptr == IntPtr.Zero || req.layerDataSize < frame.Length)
                     continue;
                 Marshal.Copy(ptr, frame, 0, frame.Length);
-                _s.PushFrame(frame, t);
+                _session.PushFrame(frame, t);
             }
         }
 
@@ -355,24 +355,24 @@ namespace Camerium
             // is unaffected.
             var prev = RenderTexture.active;
             RenderTexture.active = _rt;
-            _tex.ReadPixels(new Rect(0, 0, _s.Width, _s.Height), 0, 0, false);
+            _tex.ReadPixels(new Rect(0, 0, _session.Width, _session.Height), 0, 0, false);
             RenderTexture.active = prev;
 
             var raw = _tex.GetRawTextureData();
-            var frame = _s.Rent();
+            var frame = _session.Rent();
             if (raw.Length < frame.Length)
                 return;
             // On 64-bit this skips 32 bytes.
             Marshal.Copy(IntPtr.Add(raw.Pointer, 4 * IntPtr.Size), frame, 0, frame.Length); // skip Il2Cpp array header
-            _s.PushFrame(frame);
+            _session.PushFrame(frame);
         }
 
         private static void Complete()
         {
             // The session is cleared first so that Busy reads false even if releasing the textures
             // throws.
-            var s = _s;
-            _s = null;
+            var s = _session;
+            _session = null;
             _stopping = false;
             _pending.Clear();
             if (_rt != null)
@@ -404,11 +404,11 @@ namespace Camerium
         /// </summary>
         public static void Shutdown()
         {
-            if (_s == null)
+            if (_session == null)
                 return;
-            _s.Stop();
+            _session.Stop();
             var t0 = DateTime.Now;
-            while (!_s.Finished && (DateTime.Now - t0).TotalSeconds < 5) // flush the file on quit
+            while (!_session.Finished && (DateTime.Now - t0).TotalSeconds < 5) // flush the file on quit
                 System.Threading.Thread.Sleep(20);
         }
     }
