@@ -45,7 +45,6 @@ namespace Camerium
         private static DepthOfField _dof;
         private static Material _wristMat;
         private static Light _light;
-        private static Shader _unlit;
         private static int _fxLayer = -1;
 
         // State
@@ -142,7 +141,6 @@ namespace Camerium
             _volume.sharedProfile = _profile;
 
             Gfx.Init();
-            _unlit = Gfx.Opaque;
             BuildModel(go.transform);
             BuildWrist();
             try { Device.Build(_root.transform); }

@@ -17,7 +17,7 @@ namespace Camerium;
 /// </summary>
 public static class HeadMirror
 {
-    private static readonly List<(SkinnedMeshRenderer orig, SkinnedMeshRenderer mine, bool angled)> _pairs = new();
+    private static readonly List<(SkinnedMeshRenderer orig, SkinnedMeshRenderer mine, bool usesHead)> _pairs = new();
     /// <summary>
     /// Keyed by the native object pointer, so a lookup finds the same bone whatever managed wrapper
     /// a call returns. Holds every bone of the head subtree, head included.
@@ -214,12 +214,12 @@ public static class HeadMirror
 
         for (int i = 0; i < _pairs.Count; i++)
         {
-            var (orig, mine, angled) = _pairs[i];
+            var (orig, mine, usesHead) = _pairs[i];
             if (orig == null || mine == null) continue;
             bool body = orig.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly;
             // Copies of shadow-only originals follow the original's active state. Head-rig copies
             // show only while the head reads as shrunk.
-            bool vis = orig.gameObject.activeInHierarchy && orig.enabled && (body || (angled && _shrunk));
+            bool vis = orig.gameObject.activeInHierarchy && orig.enabled && (body || (usesHead && _shrunk));
             if (mine.enabled != vis) mine.enabled = vis;
             if (!vis) continue;
 

@@ -188,7 +188,7 @@ public static class HudLayout
                 break;
             }
 
-            default: // Off
+            default: // None
                 if (S.ShowRecDot && rec)
                 {
                     if (Blink()) c.Dot(0.025f, 0.04f, 0.035f, red);
